@@ -70,7 +70,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
         {
             return new CrmEntityIdentifier(new CrmName(entity.LogicalName), entity.Id);
         }
-        public static CrmProperty FromProp(KeyValuePair<string, object> kvp, FormattedValueCollection formattedValues)
+        public static CrmProperty FromProp(this KeyValuePair<string, object> kvp, FormattedValueCollection formattedValues)
         {
             string attrName = kvp.Key;
             object value = kvp.Value;

@@ -52,7 +52,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
         protected OrganizationWebProxyClient GetOrganizationWebProxy(ICrmIdentifier crmIdentifier)
         {
             var webProxyUri = new Uri(crmIdentifier.CrmServiceUrl + "/web");
-            var proxy = new OrganizationWebProxyClient(webProxyUri, useDefaultCredentials: false);
+            var proxy = new OrganizationWebProxyClient(webProxyUri, false);
 
             proxy.HeaderToken = crmIdentifier.OAuthHeader.Replace("Bearer ", "");
             Log.WriteDiagIf(2, "OAuth: Proxy token set.");

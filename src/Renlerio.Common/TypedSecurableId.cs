@@ -1,0 +1,19 @@
+namespace Renlerio.Common
+{
+    /// <summary>
+    /// A principal (user or team) by kind, id and name.
+    /// </summary>
+    public class TypedSecurableId
+    {
+        public TypedSecurableId(SecurableTypeId typeId, string id, string name)
+        {
+            TypeId = typeId;
+            Id = id;
+            Name = name;
+        }
+
+        public SecurableTypeId TypeId { get; }
+        public string Id { get; }
+        public string Name { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Renlerio.Common.Utility
+{
+    public enum CompressionResult
+    {
+        Success,
+        Failure
+    }
+}

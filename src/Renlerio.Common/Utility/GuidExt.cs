@@ -1,0 +1,15 @@
+using System;
+
+namespace Renlerio.Common.Utility
+{
+    /// <summary>
+    /// Guid helpers.
+    /// </summary>
+    public static class GuidExt
+    {
+        public static bool IsEmpty(this Guid value)
+        {
+            return value == Guid.Empty;
+        }
+    }
+}

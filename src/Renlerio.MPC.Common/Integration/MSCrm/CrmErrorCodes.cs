@@ -1,0 +1,12 @@
+namespace Renlerio.MPC.Common.Integration.MSCrm
+{
+    /// <summary>
+    /// CRM fault codes (OrganizationServiceFault.ErrorCode).
+    /// </summary>
+    public enum CrmErrorCodes
+    {
+        ENTITY_DOES_NOT_EXIST = unchecked((int)0x80040217),
+        DUPLICATE_RECORD = unchecked((int)0x80040237),
+        RECORD_ALREADY_EXISTS = unchecked((int)0x80040333)
+    }
+}

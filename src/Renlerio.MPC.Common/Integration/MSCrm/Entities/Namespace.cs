@@ -1,0 +1,3 @@
+namespace Renlerio.MPC.Common.Integration.MSCrm.Entities
+{
+}

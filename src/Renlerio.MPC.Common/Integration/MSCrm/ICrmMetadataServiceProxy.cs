@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using Renlerio.MSCrm.Core.Types;
+
+namespace Renlerio.MPC.Common.Integration.MSCrm
+{
+    /// <summary>
+    /// Reads CRM metadata: entities, attributes, option sets and relationships.
+    /// </summary>
+    public interface ICrmMetadataServiceProxy : ICrmProxyBase, IDisposable
+    {
+        object Execute(object request);
+        CrmEntityMetadata GetEntityMetadata(CrmName name, CrmMetadataItems metadataItems);
+        IEnumerable<CrmEntityMetadata> GetEntityMetadata(IEnumerable<CrmName> names, CrmMetadataItems metadataItems);
+        IEnumerable<CrmEntityMetadata> GetAllEntitiesMetadata();
+        CrmOptionSetMetadata GetOptionSetMetadata(CrmName entityName, string attributeName);
+        CrmRelationshipMetadataBase GetRelationshipMetadata(string relationshipName);
+    }
+}

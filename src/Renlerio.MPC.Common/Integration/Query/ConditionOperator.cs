@@ -1,0 +1,29 @@
+namespace Renlerio.MPC.Common.Integration.Query
+{
+    public enum ConditionOperator
+    {
+        Equal,
+        NotEqual,
+        GreaterThan,
+        GreaterEqual,
+        LessThan,
+        LessEqual,
+        Like,
+        NotLike,
+        BeginsWith,
+        Contains,
+        DoesNotContain,
+        Null,
+        NotNull,
+        Between,
+        NotBetween,
+        On,
+        NotOn,
+        After,
+        Before,
+        OnOrAfter,
+        OnOrBefore,
+        DateBetween,
+        DateNotBetween
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Globalization;
+
+namespace Renlerio.MPC.Common.Integration.Query
+{
+    /// <summary>
+    /// Helpers to turn simple query conditions into FetchXML conditions.
+    /// </summary>
+    public static class SimpleQueryToFetchXmlUtility
+    {
+        /// <summary>
+        /// Whether the operator compares dates by day.
+        /// </summary>
+        public static bool IsDateOnlyOperator(ConditionOperator op)
+        {
+            switch (op)
+            {
+                case ConditionOperator.On:
+                case ConditionOperator.NotOn:
+                case ConditionOperator.After:
+                case ConditionOperator.Before:
+                case ConditionOperator.OnOrAfter:
+                case ConditionOperator.OnOrBefore:
+                case ConditionOperator.DateBetween:
+                case ConditionOperator.DateNotBetween:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// A condition value as FetchXML writes it: dates as yyyy-MM-dd, other values invariantly.
+        /// </summary>
+        public static string PrepConditionValue(object value, BaseValueType baseValueType)
+        {
+            if (value == null) return null;
+            if (baseValueType == BaseValueType.Datetime)
+                return Convert.ToDateTime(value, CultureInfo.InvariantCulture).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+
+namespace Renlerio.MSCrm.Core
+{
+    /// <summary>
+    /// A CRM message by name, with its parameters (a "Target" <see cref="CrmEntity"/>, <see cref="CrmProperty"/> values or SDK values).
+    /// </summary>
+    public class CrmRequest
+    {
+        private readonly Dictionary<string, object> _parameters = new Dictionary<string, object>();
+
+        public CrmRequest(string requestName)
+        {
+            RequestName = requestName;
+        }
+
+        public string RequestName { get; }
+
+        public void Set(string name, object value)
+        {
+            _parameters[name] = value;
+        }
+
+        public T Get<T>(string name)
+        {
+            return _parameters.TryGetValue(name, out var value) ? (T)value : default(T);
+        }
+
+        public IEnumerable<KeyValuePair<string, object>> EnumProperties()
+        {
+            return _parameters;
+        }
+    }
+}

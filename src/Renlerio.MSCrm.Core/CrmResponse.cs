@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+
+namespace Renlerio.MSCrm.Core
+{
+    /// <summary>
+    /// The results of a CRM message.
+    /// </summary>
+    public class CrmResponse
+    {
+        private readonly Dictionary<string, object> _results = new Dictionary<string, object>();
+
+        public CrmResponse(string responseName)
+        {
+            ResponseName = responseName;
+        }
+
+        public string ResponseName { get; }
+
+        public T Get<T>(string name)
+        {
+            return _results.TryGetValue(name, out var value) ? (T)value : default(T);
+        }
+
+        internal void InternalSet(string name, object value)
+        {
+            _results[name] = value;
+        }
+    }
+}

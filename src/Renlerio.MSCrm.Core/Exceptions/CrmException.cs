@@ -1,0 +1,20 @@
+using System;
+
+namespace Renlerio.MSCrm.Core.Exceptions
+{
+    /// <summary>
+    /// A CRM call failed.
+    /// </summary>
+    public class CrmException : Exception
+    {
+        public CrmException(string message)
+            : base(message)
+        {
+        }
+
+        public CrmException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+    }
+}

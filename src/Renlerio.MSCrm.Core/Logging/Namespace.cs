@@ -1,0 +1,3 @@
+namespace Renlerio.MSCrm.Core.Logging
+{
+}

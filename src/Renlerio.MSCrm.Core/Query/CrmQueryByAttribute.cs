@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+using Renlerio.Common.Utility;
+
+namespace Renlerio.MSCrm.Core.Query
+{
+    /// <summary>
+    /// A query for the records whose attributes equal given values.
+    /// </summary>
+    public class CrmQueryByAttribute : CrmQueryBase
+    {
+        private readonly List<Pair<string, object>> _attributes = new List<Pair<string, object>>();
+
+        public CrmQueryByAttribute(string entityName)
+            : base(entityName)
+        {
+        }
+
+        public void AddAttributeValue(string attributeName, object value)
+        {
+            _attributes.Add(new Pair<string, object>(attributeName, value));
+        }
+
+        public IEnumerable<Pair<string, object>> EnumAttributes()
+        {
+            return _attributes;
+        }
+    }
+}

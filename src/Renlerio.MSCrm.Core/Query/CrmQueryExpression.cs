@@ -1,0 +1,18 @@
+namespace Renlerio.MSCrm.Core.Query
+{
+    /// <summary>
+    /// A query with criteria and linked entities.
+    /// </summary>
+    public class CrmQueryExpression : CrmQueryBase
+    {
+        public CrmQueryExpression(string entityName)
+            : base(entityName)
+        {
+        }
+
+        public bool Distinct { get; set; }
+        public bool NoLock { get; set; }
+        public CrmFilterExpression Criteria { get; set; }
+        public CrmLinkEntity[] LinkEntities { get; set; } = new CrmLinkEntity[0];
+    }
+}

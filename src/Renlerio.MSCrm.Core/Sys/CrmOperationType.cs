@@ -1,0 +1,8 @@
+namespace Renlerio.MSCrm.Core.Sys
+{
+    public enum CrmOperationType
+    {
+        Save,
+        Delete
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+
+namespace Renlerio.MSCrm.Core.Sys
+{
+    /// <summary>
+    /// A named setting value; a new setting has an empty id.
+    /// </summary>
+    public class Setting
+    {
+        private string _value;
+
+        public Setting(Guid id, string name, string value)
+        {
+            Id = id;
+            Name = name;
+            _value = value;
+            IsDirty = id == Guid.Empty;
+        }
+
+        public Guid Id { get; private set; }
+        public string Name { get; }
+
+        public string Value
+        {
+            get { return _value; }
+            set
+            {
+                if (_value == value) return;
+                _value = value;
+                IsDirty = true;
+            }
+        }
+
+        /// <summary>
+        /// Whether the setting changed since it was loaded or committed.
+        /// </summary>
+        public bool IsDirty { get; private set; }
+
+        public bool IsMarkedForDeletion { get; private set; }
+
+        public void MarkForDeletion()
+        {
+            IsMarkedForDeletion = true;
+        }
+
+        /// <summary>
+        /// Records the id the setting was committed under.
+        /// </summary>
+        public void SetId(Guid id)
+        {
+            Id = id;
+            IsDirty = false;
+        }
+    }
+}

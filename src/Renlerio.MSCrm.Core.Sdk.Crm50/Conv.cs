@@ -169,17 +169,6 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             var linkEntities = convLinkEntities(src.LinkEntities).ToArray();
             if (linkEntities.Length > 0)
                 output.LinkEntities.AddRange(linkEntities);
-            foreach (var linkEntity in src.LinkEntities)
-            {
-                Microsoft.Xrm.Sdk.Query.LinkEntity le = new Microsoft.Xrm.Sdk.Query.LinkEntity(linkEntity.LinkFromEntityName, linkEntity.LinkToEntityName, linkEntity.LinkFromAttributeName, linkEntity.LinkToAttributeName, (JoinOperator)Enum.Parse(typeof(JoinOperator), linkEntity.JoinOperator.ToString()))
-                {
-                    Columns = convColumnSet(linkEntity.Columns),
-                    EntityAlias = linkEntity.EntityAlias,
-                    LinkCriteria = convCriteria(linkEntity.LinkCriteria),
-                };
-                output.LinkEntities.Add(le);
-                
-            }
 
             return output;
         }

@@ -26,8 +26,14 @@ namespace Renlerio.MPC.Common.Network.WebClients
                     json[property.Name] = toToken(property.Value);
             }
 
+            // Related records name their entity type, as the navigation property doesn't tell it.
             foreach (CrmRelatedEntitySet relatedEntitySet in entity.RelatedEntites)
-                json[relatedEntitySet.RelationshipName] = new JArray(relatedEntitySet.RelatedCrmEntities.Select(toJObject));
+                json[relatedEntitySet.RelationshipName] = new JArray(relatedEntitySet.RelatedCrmEntities.Select(related =>
+                {
+                    var relatedJson = toJObject(related);
+                    relatedJson.AddFirst(new JProperty("@odata.type", "Microsoft.Dynamics.CRM." + related.Name));
+                    return relatedJson;
+                }));
 
             return json;
         }

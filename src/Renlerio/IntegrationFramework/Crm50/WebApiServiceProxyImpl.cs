@@ -355,7 +355,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 
 		async Task<Guid> ICrmServiceProxy.SaveNativeAsync(object entity, CrmServiceProxyCallContext callContext, CancellationToken cancellationToken) {
 			Entity nativeEntity = (Entity)entity;
-			CrmEntity crmEntity = nativeEntity.ToCrmEntity().MakeWritable(x => x.GetTargetPropType());
+			CrmEntity crmEntity = CrmEntity.CreateReadOnly(new CrmName(nativeEntity.LogicalName), nativeEntity.Id, nativeEntity.Attributes.Select(kvp => kvp.FromProp(nativeEntity.FormattedValues))).MakeWritable(x => x.GetTargetPropType());
 
 			try {
 				if (callContext is object && callContext.DiagnosticLoggingLevel > 0)

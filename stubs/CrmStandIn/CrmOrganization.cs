@@ -246,6 +246,13 @@ namespace CrmStandIn
 				{
 					throw Missing(logicalName, id);
 				}
+				// The records deep-inserted under it ({logicalName}id lookup) go with it, as in a parental relationship.
+				var children = _records.Values.SelectMany(t => t.Values)
+					.Where(r => r.Attributes.TryGetValue(logicalName + "id", out var parent) && parent is EntityReference reference && reference.Id == id).ToList();
+				foreach (var child in children)
+				{
+					DeleteRecord(child.LogicalName, child.Id);
+				}
 			}
 		}
 

@@ -132,12 +132,17 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
         [Fact]
         public void DeleteRemovesRecords()
         {
-            var ids = Enumerable.Range(0, 4).Select(i => _proxy.Save(newAccount("Delete " + i))).ToArray();
+            var ids = Enumerable.Range(0, 8).Select(i => _proxy.Save(newAccount("Delete " + i))).ToArray();
+            var context = new CrmServiceProxyCallContext();
 
             _proxy.Delete(_account, ids[0]);
             _proxy.Delete(new CrmEntityIdentifier(_account, ids[1]));
             _proxy.DeleteAsync(_account, ids[2], CancellationToken.None).Wait();
             _proxy.DeleteAsync(new CrmEntityIdentifier(_account, ids[3]), CancellationToken.None).Wait();
+            _proxy.Delete(_account, ids[4], context);
+            _proxy.Delete(new CrmEntityIdentifier(_account, ids[5]), context);
+            _proxy.DeleteAsync(_account, ids[6], context, CancellationToken.None).Wait();
+            _proxy.DeleteAsync(new CrmEntityIdentifier(_account, ids[7]), context, CancellationToken.None).Wait();
 
             Assert.All(ids, id => Assert.Null(_standIn.Organization.Get("account", id)));
             Assert.Throws<CrmException>(() => _proxy.Delete(_account, ids[0]));

@@ -359,14 +359,6 @@ namespace CrmStandIn
 			}
 		}
 
-		internal bool HasRecords(string logicalName)
-		{
-			lock (_sync)
-			{
-				return _records.TryGetValue(logicalName, out var table) && table.Count > 0;
-			}
-		}
-
 		internal static FaultException<OrganizationServiceFault> Fault(int errorCode, string message)
 		{
 			return new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { ErrorCode = errorCode, Message = message, Timestamp = DateTime.UtcNow }, new FaultReason(message));

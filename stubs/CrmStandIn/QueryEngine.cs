@@ -127,10 +127,6 @@ namespace CrmStandIn
 			{
 				entities = entities.GroupBy(Key).Select(g => g.First()).ToList();
 			}
-			if (query.TopCount.HasValue)
-			{
-				entities = entities.Take(query.TopCount.Value).ToList();
-			}
 
 			var total = entities.Count;
 			var page = query.PageInfo;
@@ -265,7 +261,7 @@ namespace CrmStandIn
 
 		private static bool Matches(ConditionExpression condition, Row row, string defaultAlias)
 		{
-			var value = Value(row, string.IsNullOrEmpty(condition.EntityName) ? defaultAlias : condition.EntityName, condition.AttributeName);
+			var value = Value(row, defaultAlias, condition.AttributeName);
 			var values = condition.Values.SelectMany(v => v is IEnumerable list && !(v is string) ? list.Cast<object>() : new[] { v }).Select(v => ConvertTo(Normalize(v), value)).ToList();
 			switch (condition.Operator)
 			{
@@ -294,12 +290,8 @@ namespace CrmStandIn
 					return CompareValues(value, values[0]) <= 0;
 				case ConditionOperator.In:
 					return values.Any(v => CompareValues(value, v) == 0);
-				case ConditionOperator.NotIn:
-					return !values.Any(v => CompareValues(value, v) == 0);
 				case ConditionOperator.Between:
 					return CompareValues(value, values[0]) >= 0 && CompareValues(value, values[1]) <= 0;
-				case ConditionOperator.NotBetween:
-					return CompareValues(value, values[0]) < 0 || CompareValues(value, values[1]) > 0;
 				case ConditionOperator.Like:
 					return IsLike(value, values[0]);
 				case ConditionOperator.NotLike:
@@ -389,7 +381,7 @@ namespace CrmStandIn
 
 		private static QueryExpression FromQueryByAttribute(QueryByAttribute query)
 		{
-			var expression = new QueryExpression(query.EntityName) { ColumnSet = query.ColumnSet, PageInfo = query.PageInfo, TopCount = query.TopCount };
+			var expression = new QueryExpression(query.EntityName) { ColumnSet = query.ColumnSet, PageInfo = query.PageInfo };
 			for (var i = 0; i < query.Attributes.Count; i++)
 			{
 				expression.Criteria.AddCondition(query.Attributes[i], ConditionOperator.Equal, query.Values[i]);
@@ -407,18 +399,13 @@ namespace CrmStandIn
 				Distinct = (bool?)fetch.Attribute("distinct") ?? false,
 				ColumnSet = new ColumnSet()
 			};
-			if (fetch.Attribute("count") != null || fetch.Attribute("page") != null || fetch.Attribute("returntotalrecordcount") != null)
+			if (fetch.Attribute("count") != null || fetch.Attribute("page") != null)
 			{
 				query.PageInfo = new PagingInfo
 				{
 					Count = (int?)fetch.Attribute("count") ?? 0,
-					PageNumber = (int?)fetch.Attribute("page") ?? 1,
-					ReturnTotalRecordCount = (bool?)fetch.Attribute("returntotalrecordcount") ?? false
+					PageNumber = (int?)fetch.Attribute("page") ?? 1
 				};
-			}
-			if (fetch.Attribute("top") != null)
-			{
-				query.TopCount = (int)fetch.Attribute("top");
 			}
 			var isAggregate = (bool?)fetch.Attribute("aggregate") ?? false;
 			ReadFetchNode(entity, query.ColumnSet, query.Criteria, query.Orders, query.LinkEntities, null, query.EntityName, isAggregate ? aggregates : null);
@@ -493,9 +480,7 @@ namespace CrmStandIn
 					{
 						values.Insert(0, (string)child.Attribute("value"));
 					}
-					var condition = new ConditionExpression((string)child.Attribute("attribute"), FetchOperator((string)child.Attribute("operator")), values.ToArray());
-					condition.EntityName = (string)child.Attribute("entityname");
-					filter.AddCondition(condition);
+					filter.AddCondition(new ConditionExpression((string)child.Attribute("attribute"), FetchOperator((string)child.Attribute("operator")), values.ToArray()));
 				}
 			}
 			return filter;
@@ -506,8 +491,7 @@ namespace CrmStandIn
 			switch (name)
 			{
 				case "eq": return ConditionOperator.Equal;
-				case "ne":
-				case "neq": return ConditionOperator.NotEqual;
+				case "ne": return ConditionOperator.NotEqual;
 				case "like": return ConditionOperator.Like;
 				case "not-like": return ConditionOperator.NotLike;
 				case "null": return ConditionOperator.Null;
@@ -517,9 +501,7 @@ namespace CrmStandIn
 				case "gt": return ConditionOperator.GreaterThan;
 				case "ge": return ConditionOperator.GreaterEqual;
 				case "in": return ConditionOperator.In;
-				case "not-in": return ConditionOperator.NotIn;
 				case "between": return ConditionOperator.Between;
-				case "not-between": return ConditionOperator.NotBetween;
 				default:
 					throw CrmOrganization.Fault(CrmOrganization.GenericError, "The fetch operator " + name + " is not supported by the stand-in organization.");
 			}

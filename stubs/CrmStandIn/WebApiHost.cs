@@ -223,14 +223,11 @@ namespace CrmStandIn
 		}
 
 		// Inverse of the library's plural rule: -ies → -y; -ses, -xes, -ches, -shes → drop -es; else drop -s.
-		// "-ses" is ambiguous (businesses, responses): a name already stored wins.
-		private string LogicalName(string plural)
+		private static string LogicalName(string plural)
 		{
-			var dropS = plural.EndsWith("s") ? plural.Substring(0, plural.Length - 1) : plural;
-			var byRule = plural.EndsWith("ies") ? plural.Substring(0, plural.Length - 3) + "y"
+			return plural.EndsWith("ies") ? plural.Substring(0, plural.Length - 3) + "y"
 				: Regex.IsMatch(plural, "(s|x|ch|sh)es$") ? plural.Substring(0, plural.Length - 2)
-				: dropS;
-			return byRule != dropS && !_org.HasRecords(byRule) && _org.HasRecords(dropS) ? dropS : byRule;
+				: plural.EndsWith("s") ? plural.Substring(0, plural.Length - 1) : plural;
 		}
 
 		private static void Reply(HttpListenerResponse response, HttpStatusCode status)

@@ -89,7 +89,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             if (value is Guid) return CrmProperty.FromSource(attrName, (Guid)value, CrmPropType.Guid, actualDataType);
             if (value is OptionSetValue)
             {
-                string formattedValue = formattedValues[attrName];
+                string formattedValue = formattedValues.Contains(attrName) ? formattedValues[attrName] : null;
                 if (attrName == "statecode")
                     return CrmProperty.FromSource(attrName, new CrmNamedValue(((OptionSetValue)value).Value, formattedValue), CrmPropType.CrmOptionSetStateCode, actualDataType);
                 if (attrName == "statuscode")
@@ -100,7 +100,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             {
                 OptionSetValueCollection optionsValue = value as OptionSetValueCollection;
                 List<int> values = optionsValue.Select(optionSetValue => optionSetValue.Value).ToList();
-                CrmMultiSelect crmValue = new CrmMultiSelect(values, formattedValues[attrName]);
+                CrmMultiSelect crmValue = new CrmMultiSelect(values, formattedValues.Contains(attrName) ? formattedValues[attrName] : null);
                 return CrmProperty.FromSource(attrName, crmValue, CrmPropType.CrmMultiSelect, actualDataType);
             }
             if (value is EntityReference)

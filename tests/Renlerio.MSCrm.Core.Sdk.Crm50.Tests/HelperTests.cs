@@ -2,6 +2,7 @@ using System;
 using Microsoft.Xrm.Sdk;
 using Renlerio.Common;
 using Renlerio.MPC.Common.Integration.MSCrm;
+using Renlerio.MPC.Common.Integration.MSCrm.Configuration;
 using Xunit;
 
 namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
@@ -62,6 +63,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
         public void GetLicenseStaysUnlicensedWhenTheLicenceServiceRefuses()
         {
             Assert.Same(LicenseInfo.Unlicensed, _proxy.Helper.GetLicense());
+            Assert.All(typeof(MSCrmSettings).GetProperties(), setting => Assert.False(setting.CanWrite));
         }
 
         [Fact]

@@ -77,11 +77,20 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
 
                 var count = _standIn.Organization.All("account").Count;
                 var failing = newAccount("Rolled back");
-                failing.SetLookup("primarycontactid", new CrmEntityIdentifier(new CrmName("contact"), Guid.NewGuid()));
-                Assert.Throws<CrmException>(() => _proxy.Save(failing));
-                Assert.NotEqual(Guid.Empty, failing.Id);
-                Assert.Null(_standIn.Organization.Get("account", failing.Id));
+                var missingContact = Guid.NewGuid();
+                failing.SetLookup("primarycontactid", new CrmEntityIdentifier(new CrmName("contact"), missingContact));
+                var error = Assert.Throws<CrmException>(() => _proxy.Save(failing));
+                Assert.Contains("contact With Id = " + missingContact, error.Message);
+                Assert.True(failing.IsNew);
                 Assert.Equal(count, _standIn.Organization.All("account").Count);
+
+                var contactId = _standIn.Organization.Add(new Entity("contact") { ["lastname"] = "Corrected" });
+                failing.SetLookup("primarycontactid", new CrmEntityIdentifier(new CrmName("contact"), contactId));
+                Assert.Equal(contactId, ((EntityReference)_standIn.Organization.Get("account", _proxy.Save(failing))["primarycontactid"]).Id);
+
+                var native = new Entity("account") { ["primarycontactid"] = new EntityReference("contact", missingContact) };
+                Assert.Throws<CrmException>(() => _proxy.SaveNative(native));
+                Assert.Equal(Guid.Empty, native.Id);
             }
             finally
             {

@@ -97,10 +97,11 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
                 var failing = newAccount("Strong failing");
                 failing.SetLookup("primarycontactid", new CrmEntityIdentifier(new CrmName("contact"), Guid.NewGuid()));
                 Assert.StartsWith("404", await failure(() => _proxy.SaveAsync(failing, CancellationToken.None)));
-                Assert.NotEqual(Guid.Empty, failing.Id);
-                for (var i = 0; i < 50 && stored(failing.Id) != null; i++)
+                Assert.True(failing.IsNew);
+                Func<bool> kept = () => _standIn.Organization.All("account").Any(a => a.GetAttributeValue<string>("name") == "Strong failing");
+                for (var i = 0; i < 50 && kept(); i++)
                     await Task.Delay(100);
-                Assert.Null(stored(failing.Id));
+                Assert.False(kept());
             }
             finally
             {
@@ -111,11 +112,16 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
         [Fact]
         public async Task SaveNativeAsyncWritesTheNewIdBack()
         {
-            var entity = new Entity("account") { ["name"] = "Native Web API", ["revenue"] = new Money(10m) };
+            var entity = new Entity("account") { ["name"] = "Native Web API", ["revenue"] = new Money(10m), ["industrycode"] = new OptionSetValue(3) };
+            var contact = new Entity("contact") { ["lastname"] = "Native related" };
+            entity.RelatedEntities[new Relationship("contact_customer_accounts")] = new EntityCollection(new List<Entity> { contact }) { EntityName = "contact" };
             var id = await _proxy.SaveNativeAsync(entity, CancellationToken.None);
 
             Assert.Equal(id, entity.Id);
             Assert.Equal(10m, Convert.ToDecimal(stored(id)["revenue"]));
+            Assert.Equal(3, Convert.ToInt32(stored(id)["industrycode"]));
+            var child = _standIn.Organization.All("contact").Single(c => c.GetAttributeValue<string>("lastname") == "Native related");
+            Assert.Equal(id, ((EntityReference)child["accountid"]).Id);
         }
 
         [Fact]

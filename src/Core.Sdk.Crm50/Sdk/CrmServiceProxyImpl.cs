@@ -303,6 +303,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 						catch when (isNew && tempId != Guid.Empty)
 						{ //roll back the save if there's an error on update
 							((ICrmServiceProxy)this).Delete(entity.GetIdentifier());
+							entity.UpdateId(Guid.Empty);
 							throw;
 						}
 					};
@@ -387,6 +388,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 						catch when (isNew && tempId != Guid.Empty)
 						{ //roll back the save if there's an error on update
 							((ICrmServiceProxy)this).Delete(original.ToCrmEntityIdentifier());
+							original.Id = Guid.Empty;
 							throw;
 						}
 					};

@@ -325,6 +325,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 							};
 							DeleteExecutionPlan deletePlan = new DeleteExecutionPlan(deleteOptions);
 							deleteAsync(deletePlan, entity.Name, CancellationToken.None);
+							entity.UpdateId(Guid.Empty);
 							throw;
 						}
 					},
@@ -356,6 +357,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 		async Task<Guid> ICrmServiceProxy.SaveNativeAsync(object entity, CrmServiceProxyCallContext callContext, CancellationToken cancellationToken) {
 			Entity nativeEntity = (Entity)entity;
 			CrmEntity crmEntity = CrmEntity.CreateReadOnly(new CrmName(nativeEntity.LogicalName), nativeEntity.Id, nativeEntity.Attributes.Select(kvp => kvp.FromProp(nativeEntity.FormattedValues))).MakeWritable(x => x.GetTargetPropType());
+			foreach (var related in nativeEntity.RelatedEntities)
+				crmEntity.RelatedEntites.Add(new CrmRelatedEntitySet(new CrmName(related.Value.EntityName), related.Key.SchemaName, related.Value.Entities.Select(e => CrmEntity.CreateReadOnly(new CrmName(e.LogicalName), e.Id, e.Attributes.Select(kvp => kvp.FromProp(e.FormattedValues))).MakeWritable(x => x.GetTargetPropType()))));
 
 			try {
 				if (callContext is object && callContext.DiagnosticLoggingLevel > 0)
@@ -411,6 +414,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 							};
 							DeleteExecutionPlan deletePlan = new DeleteExecutionPlan(deleteOptions);
 							deleteAsync(deletePlan, crmEntity.Name, CancellationToken.None);
+							crmEntity.UpdateId(Guid.Empty);
+							nativeEntity.Id = Guid.Empty;
 							throw;
 						}
 					},

@@ -10,13 +10,13 @@ namespace Renlerio.MPC.Common.Integration.MSCrm.Configuration
         /// <summary>
         /// Settings of the SOAP (SDK) service proxy.
         /// </summary>
-        public static WebApiClientSettings SdkSettings { get; set; } = new WebApiClientSettings { ConsistencyModel = ConsistencyModel.IndependentWriteRead };
+        public static WebApiClientSettings SdkSettings { get; } = new WebApiClientSettings { ConsistencyModel = ConsistencyModel.IndependentWriteRead };
 
         /// <summary>
         /// Settings of the Web API proxy.
         /// </summary>
-        public static WebApiClientSettings ApiSettings { get; set; } = new WebApiClientSettings { ConsistencyModel = ConsistencyModel.Eventual };
+        public static WebApiClientSettings ApiSettings { get; } = new WebApiClientSettings { ConsistencyModel = ConsistencyModel.Eventual };
 
-        public static IntegratorMode Mode { get; set; } = IntegratorMode.V70;
+        public static IntegratorMode Mode { get; } = IntegratorMode.V70;
     }
 }

@@ -10,14 +10,8 @@ namespace Microsoft.Crm.Services.Utility
     {
         private const string DevicePrefix = "11";
 
-        /// <summary>
-        /// When set, the device credentials are not written to the sample's own device file.
-        /// </summary>
         public static bool SkipPersistToFile { get; set; }
 
-        /// <summary>
-        /// Registers a device for the given application and returns its credentials.
-        /// </summary>
         public static ClientCredentials RegisterDevice(Guid applicationId)
         {
             var credentials = new ClientCredentials();

@@ -1,8 +1,5 @@
 namespace Renlerio.Common
 {
-    /// <summary>
-    /// The kinds of principal that can hold access.
-    /// </summary>
     public enum SecurableTypeId
     {
         User,

@@ -1,8 +1,5 @@
 namespace Renlerio.Common
 {
-    /// <summary>
-    /// A principal (user or team) by kind, id and name.
-    /// </summary>
     public class TypedSecurableId
     {
         public TypedSecurableId(SecurableTypeId typeId, string id, string name)

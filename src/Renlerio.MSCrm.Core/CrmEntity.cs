@@ -6,9 +6,6 @@ using Renlerio.MPC.Common.Integration.MSCrm;
 
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// A CRM record: its entity name, id, properties and the related records saved with it.
-    /// </summary>
     public class CrmEntity
     {
         private readonly Dictionary<string, CrmProperty> _properties = new Dictionary<string, CrmProperty>();
@@ -25,9 +22,6 @@ namespace Renlerio.MSCrm.Core
             RelatedEntites = new List<CrmRelatedEntitySet>();
         }
 
-        /// <summary>
-        /// An entity holding properties read from CRM; it cannot be changed or saved.
-        /// </summary>
         public static CrmEntity CreateReadOnly(CrmName name, Guid id, IEnumerable<CrmProperty> properties)
         {
             var entity = new CrmEntity(name, id);
@@ -37,9 +31,6 @@ namespace Renlerio.MSCrm.Core
             return entity;
         }
 
-        /// <summary>
-        /// The name of the primary key attribute of an entity.
-        /// </summary>
         public static string CalcKeyPropertyName(string logicalName)
         {
             return logicalName + "id";
@@ -70,9 +61,6 @@ namespace Renlerio.MSCrm.Core
             return new CrmEntityIdentifier(Name, Id);
         }
 
-        /// <summary>
-        /// A writable copy whose property kinds are given by <paramref name="dataType"/>.
-        /// </summary>
         public CrmEntity MakeWritable(Func<CrmProperty, CrmPropType> dataType)
         {
             var entity = new CrmEntity(Name, Id);

@@ -3,14 +3,8 @@ using Renlerio.MPC.Common.Integration.MSCrm;
 
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// A reference to a CRM record: its entity name and id.
-    /// </summary>
     public class CrmEntityIdentifier
     {
-        /// <summary>
-        /// A reference to no record.
-        /// </summary>
         public static readonly CrmEntityIdentifier Null = new CrmEntityIdentifier(null, Guid.Empty);
 
         public CrmEntityIdentifier(CrmName logicalName, Guid id)
@@ -28,9 +22,6 @@ namespace Renlerio.MSCrm.Core
         public CrmName LogicalName { get; }
         public Guid Id { get; }
 
-        /// <summary>
-        /// The primary name of the record, when known.
-        /// </summary>
         public string Name { get; }
 
         public bool HasId => Id != Guid.Empty;

@@ -1,8 +1,5 @@
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// The outcome of one request of an ExecuteMultiple call: its response or its fault.
-    /// </summary>
     public class CrmExecuteMultipleResponseItem
     {
         public CrmExecuteMultipleResponseItem(string fault, int requestIndex, CrmResponse response)

@@ -1,8 +1,5 @@
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// The response to one request of an ExecuteTransaction call.
-    /// </summary>
     public class CrmExecuteTransactionResponseItem
     {
         public CrmExecuteTransactionResponseItem(int requestIndex, CrmResponse response)

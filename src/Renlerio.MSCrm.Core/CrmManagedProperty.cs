@@ -1,8 +1,5 @@
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// A managed property of a solution component.
-    /// </summary>
     public abstract class CrmManagedProperty<T>
     {
         protected CrmManagedProperty(string managedPropertyLogicalName)

@@ -3,9 +3,6 @@ using System.Linq;
 
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// The values of a multi-select option set, with their display text.
-    /// </summary>
     public class CrmMultiSelect
     {
         public CrmMultiSelect(IEnumerable<int> values, string formatted)

@@ -1,8 +1,5 @@
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// An option set value with its display text.
-    /// </summary>
     public struct CrmNamedValue
     {
         private readonly int? _value;

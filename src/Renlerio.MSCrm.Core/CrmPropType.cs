@@ -1,9 +1,6 @@
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// The kind of a <see cref="CrmProperty"/> value.  The Crm* kinds are values read from CRM;
-    /// the Xrm* kinds are values ready to be written back (see ExtensionMethods.ToProp).
-    /// </summary>
+    // The Crm* kinds are values read from CRM; the Xrm* kinds are values ready to be written back (ExtensionMethods.ToProp).
     public enum CrmPropType
     {
         String,

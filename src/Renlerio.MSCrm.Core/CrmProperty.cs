@@ -2,9 +2,6 @@ using System;
 
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// A named attribute value of a <see cref="CrmEntity"/>.
-    /// </summary>
     public sealed class CrmProperty
     {
         private CrmProperty(string name, object value, CrmPropType dataType, Type actualDataType)
@@ -19,9 +16,6 @@ namespace Renlerio.MSCrm.Core
         public object Value { get; }
         public CrmPropType DataType { get; }
 
-        /// <summary>
-        /// The type of the value in the CRM SDK.
-        /// </summary>
         public Type ActualDataType { get; }
 
         public static CrmProperty FromSource(string name, object value, CrmPropType dataType, Type actualDataType)

@@ -3,9 +3,6 @@ using Renlerio.MPC.Common.Integration.MSCrm;
 
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// Records saved together with their parent through a relationship.
-    /// </summary>
     public class CrmRelatedEntitySet
     {
         public CrmRelatedEntitySet(CrmName relatedEntityName, string relationshipName, IEnumerable<CrmEntity> relatedCrmEntities)

@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// A CRM message by name, with its parameters (a "Target" <see cref="CrmEntity"/>, <see cref="CrmProperty"/> values or SDK values).
-    /// </summary>
     public class CrmRequest
     {
         private readonly Dictionary<string, object> _parameters = new Dictionary<string, object>();

@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// The results of a CRM message.
-    /// </summary>
     public class CrmResponse
     {
         private readonly Dictionary<string, object> _results = new Dictionary<string, object>();

@@ -5,14 +5,11 @@ using Renlerio.MPC.Common.Integration.Query;
 
 namespace Renlerio.MSCrm.Core
 {
-    /// <summary>
-    /// The base of the helpers that build higher-level calls on a CRM service proxy.
-    /// </summary>
     public abstract class CrmServiceProxyHelperBase : ICrmServiceProxyHelper
     {
         protected CrmServiceProxyHelperBase(ICrmServiceProxy proxy)
         {
-            Proxy = proxy ?? throw new ArgumentNullException(nameof(proxy));
+            Proxy = proxy;
         }
 
         protected ICrmServiceProxy Proxy { get; }

@@ -50,9 +50,9 @@ namespace CrmStandIn
 		public static CrmOrganization Start()
 		{
 			var org = new CrmOrganization();
-			org.Seed();
-			org.OrganizationServiceUrl = "http://127.0.0.1:" + FreePort() + "/XRMServices/2011/Organization.svc";
-			org.WebApiUrl = "http://127.0.0.1:" + FreePort() + "/api/data/v9.1/";
+			org.seed();
+			org.OrganizationServiceUrl = "http://127.0.0.1:" + freePort() + "/XRMServices/2011/Organization.svc";
+			org.WebApiUrl = "http://127.0.0.1:" + freePort() + "/api/data/v9.1/";
 			try
 			{
 				org._soapHost = OrganizationService.Open(org, new Uri(org.OrganizationServiceUrl + "/web"));
@@ -80,7 +80,7 @@ namespace CrmStandIn
 		{
 			lock (_sync)
 			{
-				return Find(logicalName, id) is Entity stored ? Copy(stored) : null;
+				return find(logicalName, id) is Entity stored ? copy(stored) : null;
 			}
 		}
 
@@ -88,13 +88,13 @@ namespace CrmStandIn
 		{
 			lock (_sync)
 			{
-				return Table(logicalName).Values.Select(Copy).ToList();
+				return getTable(logicalName).Values.Select(copy).ToList();
 			}
 		}
 
 		public Guid Add(Entity entity)
 		{
-			return CreateRecord(entity, UserId);
+			return createRecord(entity, UserId);
 		}
 
 		public void Dispose()
@@ -115,7 +115,7 @@ namespace CrmStandIn
 			}
 		}
 
-		internal bool TakeFailure(out HttpStatusCode status)
+		internal bool takeFailure(out HttpStatusCode status)
 		{
 			lock (_sync)
 			{
@@ -129,7 +129,7 @@ namespace CrmStandIn
 			}
 		}
 
-		internal bool IsTokenAccepted(string authorization)
+		internal bool isTokenAccepted(string authorization)
 		{
 			if (string.IsNullOrEmpty(authorization) || !authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
 			{
@@ -139,7 +139,7 @@ namespace CrmStandIn
 		}
 
 		// callerId: the user that acts (the impersonated one, else UserId); ownerid defaults to the calling user.
-		internal Guid CreateRecord(Entity entity, Guid callerId)
+		internal Guid createRecord(Entity entity, Guid callerId)
 		{
 			lock (_sync)
 			{
@@ -154,11 +154,11 @@ namespace CrmStandIn
 				{
 					id = Guid.NewGuid();
 				}
-				CheckReferences(entity);
-				var table = Table(name);
+				checkReferences(entity);
+				var table = getTable(name);
 				if (table.ContainsKey(id))
 				{
-					throw Fault(DuplicateRecord, "Cannot insert duplicate key: a " + name + " with id " + id + " already exists.");
+					throw fault(DuplicateRecord, "Cannot insert duplicate key: a " + name + " with id " + id + " already exists.");
 				}
 
 				var record = new Entity(name, id);
@@ -166,7 +166,7 @@ namespace CrmStandIn
 				{
 					if (attribute.Value != null)
 					{
-						record[attribute.Key] = CopyValue(attribute.Value);
+						record[attribute.Key] = copyValue(attribute.Value);
 					}
 				}
 				var now = DateTime.UtcNow;
@@ -187,14 +187,14 @@ namespace CrmStandIn
 					foreach (var child in related.Value.Entities)
 					{
 						child[name + "id"] = new EntityReference(name, id);
-						CreateRecord(child, callerId);
+						createRecord(child, callerId);
 					}
 				}
 				return id;
 			}
 		}
 
-		internal void UpdateRecord(Entity entity, Guid callerId)
+		internal void updateRecord(Entity entity, Guid callerId)
 		{
 			lock (_sync)
 			{
@@ -204,8 +204,8 @@ namespace CrmStandIn
 				{
 					id = givenId;
 				}
-				var record = Find(entity.LogicalName, id) ?? throw Missing(entity.LogicalName, id);
-				CheckReferences(entity);
+				var record = find(entity.LogicalName, id) ?? throw missing(entity.LogicalName, id);
+				checkReferences(entity);
 				foreach (var attribute in entity.Attributes)
 				{
 					if (attribute.Key == primary)
@@ -218,7 +218,7 @@ namespace CrmStandIn
 					}
 					else
 					{
-						record[attribute.Key] = CopyValue(attribute.Value);
+						record[attribute.Key] = copyValue(attribute.Value);
 					}
 				}
 				record["modifiedon"] = DateTime.UtcNow;
@@ -227,78 +227,78 @@ namespace CrmStandIn
 		}
 
 		// As CRM does, a lookup must point at an existing record.
-		private void CheckReferences(Entity entity)
+		private void checkReferences(Entity entity)
 		{
 			foreach (var reference in entity.Attributes.Values.OfType<EntityReference>())
 			{
-				if (!string.IsNullOrEmpty(reference.LogicalName) && Find(reference.LogicalName, reference.Id) == null)
+				if (!string.IsNullOrEmpty(reference.LogicalName) && find(reference.LogicalName, reference.Id) == null)
 				{
-					throw Missing(reference.LogicalName, reference.Id);
+					throw missing(reference.LogicalName, reference.Id);
 				}
 			}
 		}
 
-		internal void DeleteRecord(string logicalName, Guid id)
+		internal void deleteRecord(string logicalName, Guid id)
 		{
 			lock (_sync)
 			{
-				if (!Table(logicalName).Remove(id))
+				if (!getTable(logicalName).Remove(id))
 				{
-					throw Missing(logicalName, id);
+					throw missing(logicalName, id);
 				}
 				// The records deep-inserted under it ({logicalName}id lookup) go with it, as in a parental relationship.
 				var children = _records.Values.SelectMany(t => t.Values)
 					.Where(r => r.Attributes.TryGetValue(logicalName + "id", out var parent) && parent is EntityReference reference && reference.Id == id).ToList();
 				foreach (var child in children)
 				{
-					DeleteRecord(child.LogicalName, child.Id);
+					deleteRecord(child.LogicalName, child.Id);
 				}
 			}
 		}
 
-		internal Entity RetrieveRecord(string logicalName, Guid id, ColumnSet columns)
+		internal Entity retrieveRecord(string logicalName, Guid id, ColumnSet columns)
 		{
 			lock (_sync)
 			{
-				var record = Find(logicalName, id) ?? throw Missing(logicalName, id);
+				var record = find(logicalName, id) ?? throw missing(logicalName, id);
 				return QueryEngine.Project(record, columns);
 			}
 		}
 
-		internal EntityCollection RetrieveMultiple(QueryBase query)
+		internal EntityCollection retrieveMultiple(QueryBase query)
 		{
 			lock (_sync)
 			{
-				return QueryEngine.Run(query, Table);
+				return QueryEngine.Run(query, getTable);
 			}
 		}
 
-		internal void Associate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities, Guid callerId)
+		internal void associate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities, Guid callerId)
 		{
 			lock (_sync)
 			{
-				var intersect = IntersectName(relationship);
+				var intersect = intersectName(relationship);
 				foreach (var related in relatedEntities)
 				{
 					var row = new Entity(intersect);
 					row[entityName + "id"] = entityId;
 					row[related.LogicalName + "id"] = related.Id;
-					CreateRecord(row, callerId);
+					createRecord(row, callerId);
 				}
 			}
 		}
 
-		internal void Disassociate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities)
+		internal void disassociate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities)
 		{
 			lock (_sync)
 			{
-				var table = Table(IntersectName(relationship));
+				var table = getTable(intersectName(relationship));
 				foreach (var related in relatedEntities)
 				{
 					var rows = table.Values.Where(r => Equals(r.GetAttributeValue<Guid>(entityName + "id"), entityId) && Equals(r.GetAttributeValue<Guid>(related.LogicalName + "id"), related.Id)).ToList();
 					if (rows.Count == 0)
 					{
-						throw Fault(DoesNotExist, "The association " + relationship.SchemaName + " between " + entityName + " " + entityId + " and " + related.LogicalName + " " + related.Id + " does not exist.");
+						throw fault(DoesNotExist, "The association " + relationship.SchemaName + " between " + entityName + " " + entityId + " and " + related.LogicalName + " " + related.Id + " does not exist.");
 					}
 					foreach (var row in rows)
 					{
@@ -309,11 +309,11 @@ namespace CrmStandIn
 		}
 
 		// Runs action with the store locked; on an exception the store is restored as it was.
-		internal T InTransaction<T>(Func<T> action)
+		internal T inTransaction<T>(Func<T> action)
 		{
 			lock (_sync)
 			{
-				var saved = _records.ToDictionary(t => t.Key, t => t.Value.ToDictionary(r => r.Key, r => Copy(r.Value)));
+				var saved = _records.ToDictionary(t => t.Key, t => t.Value.ToDictionary(r => r.Key, r => copy(r.Value)));
 				try
 				{
 					return action();
@@ -327,11 +327,11 @@ namespace CrmStandIn
 		}
 
 		// Sets the totalamount of a record to the sum of the extendedamount of the records that point at it.
-		internal bool RecalculatePrice(string logicalName, Guid id)
+		internal bool recalculatePrice(string logicalName, Guid id)
 		{
 			lock (_sync)
 			{
-				var record = Find(logicalName, id);
+				var record = find(logicalName, id);
 				if (record == null)
 				{
 					return false;
@@ -351,36 +351,36 @@ namespace CrmStandIn
 			}
 		}
 
-		internal bool Exists(string logicalName, Guid id)
+		internal bool exists(string logicalName, Guid id)
 		{
 			lock (_sync)
 			{
-				return Find(logicalName, id) != null;
+				return find(logicalName, id) != null;
 			}
 		}
 
-		internal static FaultException<OrganizationServiceFault> Fault(int errorCode, string message)
+		internal static FaultException<OrganizationServiceFault> fault(int errorCode, string message)
 		{
 			return new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { ErrorCode = errorCode, Message = message, Timestamp = DateTime.UtcNow, InnerFault = new OrganizationServiceFault { ErrorCode = errorCode, Message = message } }, new FaultReason(message));
 		}
 
-		internal static FaultException<OrganizationServiceFault> Missing(string logicalName, Guid id)
+		internal static FaultException<OrganizationServiceFault> missing(string logicalName, Guid id)
 		{
-			return Fault(DoesNotExist, logicalName + " With Id = " + id + " Does Not Exist");
+			return fault(DoesNotExist, logicalName + " With Id = " + id + " Does Not Exist");
 		}
 
-		internal static Entity Copy(Entity source)
+		internal static Entity copy(Entity source)
 		{
 			var copy = new Entity(source.LogicalName, source.Id);
 			foreach (var attribute in source.Attributes)
 			{
-				copy[attribute.Key] = CopyValue(attribute.Value);
+				copy[attribute.Key] = copyValue(attribute.Value);
 			}
 			return copy;
 		}
 
 		// The mutable SDK values are copied so that a caller's object and the store never share one.
-		private static object CopyValue(object value)
+		private static object copyValue(object value)
 		{
 			switch (value)
 			{
@@ -397,13 +397,13 @@ namespace CrmStandIn
 			}
 		}
 
-		private static string IntersectName(Relationship relationship)
+		private static string intersectName(Relationship relationship)
 		{
 			var name = relationship.SchemaName;
 			return name.EndsWith("_association", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - "_association".Length) : name;
 		}
 
-		private Dictionary<Guid, Entity> Table(string logicalName)
+		private Dictionary<Guid, Entity> getTable(string logicalName)
 		{
 			if (!_records.TryGetValue(logicalName, out var table))
 			{
@@ -413,21 +413,21 @@ namespace CrmStandIn
 			return table;
 		}
 
-		private Entity Find(string logicalName, Guid id)
+		private Entity find(string logicalName, Guid id)
 		{
 			return _records.TryGetValue(logicalName, out var table) && table.TryGetValue(id, out var record) ? record : null;
 		}
 
-		private void Seed()
+		private void seed()
 		{
 			var organization = new Entity("organization", OrganizationId);
 			organization["name"] = "StandIn";
-			CreateRecord(organization, UserId);
+			createRecord(organization, UserId);
 
 			var businessUnit = new Entity("businessunit", BusinessUnitId);
 			businessUnit["name"] = "StandIn";
 			businessUnit["organizationid"] = new EntityReference("organization", OrganizationId);
-			CreateRecord(businessUnit, UserId);
+			createRecord(businessUnit, UserId);
 
 			var user = new Entity("systemuser", UserId);
 			user["domainname"] = DomainName;
@@ -436,7 +436,7 @@ namespace CrmStandIn
 			user["isdisabled"] = false;
 			user["organizationid"] = OrganizationId;
 			user["businessunitid"] = new EntityReference("businessunit", BusinessUnitId);
-			CreateRecord(user, UserId);
+			createRecord(user, UserId);
 
 			// The library maps timezonedefinition.standardname to TimeZoneInfo.StandardName: take a name this machine has.
 			const int timeZoneCode = 85;
@@ -447,16 +447,16 @@ namespace CrmStandIn
 			settings["timezonecode"] = timeZoneCode;
 			settings["localeid"] = 1033;
 			settings["uilanguageid"] = 1033;
-			CreateRecord(settings, UserId);
+			createRecord(settings, UserId);
 
 			var definition = new Entity("timezonedefinition");
 			definition["timezonecode"] = timeZoneCode;
 			definition["standardname"] = zone.StandardName;
 			definition["userinterfacename"] = zone.DisplayName;
-			CreateRecord(definition, UserId);
+			createRecord(definition, UserId);
 		}
 
-		private static int FreePort()
+		private static int freePort()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();

@@ -46,57 +46,57 @@ namespace CrmStandIn
 
 		public Guid Create(Entity entity)
 		{
-			return _org.CreateRecord(entity, Caller());
+			return _org.createRecord(entity, caller());
 		}
 
 		public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet)
 		{
-			Caller();
-			return _org.RetrieveRecord(entityName, id, columnSet);
+			caller();
+			return _org.retrieveRecord(entityName, id, columnSet);
 		}
 
 		public void Update(Entity entity)
 		{
-			_org.UpdateRecord(entity, Caller());
+			_org.updateRecord(entity, caller());
 		}
 
 		public void Delete(string entityName, Guid id)
 		{
-			Caller();
-			_org.DeleteRecord(entityName, id);
+			caller();
+			_org.deleteRecord(entityName, id);
 		}
 
 		public EntityCollection RetrieveMultiple(QueryBase query)
 		{
-			Caller();
-			return _org.RetrieveMultiple(query);
+			caller();
+			return _org.retrieveMultiple(query);
 		}
 
 		public void Associate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities)
 		{
-			_org.Associate(entityName, entityId, relationship, relatedEntities, Caller());
+			_org.associate(entityName, entityId, relationship, relatedEntities, caller());
 		}
 
 		public void Disassociate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities)
 		{
-			Caller();
-			_org.Disassociate(entityName, entityId, relationship, relatedEntities);
+			caller();
+			_org.disassociate(entityName, entityId, relationship, relatedEntities);
 		}
 
 		public OrganizationResponse Execute(OrganizationRequest request)
 		{
-			return Dispatch(request, Caller());
+			return dispatch(request, caller());
 		}
 
 		// Checks the bearer token and answers the user that acts: the impersonated one (CallerId header) or the calling user.
-		private Guid Caller()
+		private Guid caller()
 		{
 			var context = OperationContext.Current;
 			if (context.IncomingMessageProperties.TryGetValue(HttpRequestMessageProperty.Name, out var value) && value is HttpRequestMessageProperty http)
 			{
-				if (!_org.IsTokenAccepted(http.Headers[HttpRequestHeader.Authorization]))
+				if (!_org.isTokenAccepted(http.Headers[HttpRequestHeader.Authorization]))
 				{
-					throw CrmOrganization.Fault(unchecked((int)0x8004A101), "Unauthorized: the bearer token is not valid.");
+					throw CrmOrganization.fault(unchecked((int)0x8004A101), "Unauthorized: the bearer token is not valid.");
 				}
 			}
 			var index = context.IncomingMessageHeaders.FindHeader("CallerId", ContractsNamespace);
@@ -111,64 +111,64 @@ namespace CrmStandIn
 			return _org.UserId;
 		}
 
-		private OrganizationResponse Dispatch(OrganizationRequest request, Guid callerId)
+		private OrganizationResponse dispatch(OrganizationRequest request, Guid callerId)
 		{
 			try
 			{
-				return Run(request, callerId);
+				return run(request, callerId);
 			}
 			catch (Exception ex) when (!(ex is FaultException))
 			{
-				throw CrmOrganization.Fault(CrmOrganization.GenericError, request.RequestName + ": " + ex.Message);
+				throw CrmOrganization.fault(CrmOrganization.GenericError, request.RequestName + ": " + ex.Message);
 			}
 		}
 
-		private OrganizationResponse Run(OrganizationRequest request, Guid callerId)
+		private OrganizationResponse run(OrganizationRequest request, Guid callerId)
 		{
 			var parameters = request.Parameters;
 			switch (request.RequestName)
 			{
 				case "Create":
-					var id = _org.CreateRecord((Entity)parameters["Target"], callerId);
-					return Response(new CreateResponse(), "Create", "id", id);
+					var id = _org.createRecord((Entity)parameters["Target"], callerId);
+					return response(new CreateResponse(), "Create", "id", id);
 				case "Update":
-					_org.UpdateRecord((Entity)parameters["Target"], callerId);
-					return Response(new UpdateResponse(), "Update");
+					_org.updateRecord((Entity)parameters["Target"], callerId);
+					return response(new UpdateResponse(), "Update");
 				case "Delete":
 					var target = (EntityReference)parameters["Target"];
-					_org.DeleteRecord(target.LogicalName, target.Id);
-					return Response(new DeleteResponse(), "Delete");
+					_org.deleteRecord(target.LogicalName, target.Id);
+					return response(new DeleteResponse(), "Delete");
 				case "Retrieve":
 					var reference = (EntityReference)parameters["Target"];
 					var columns = parameters.Contains("ColumnSet") ? (ColumnSet)parameters["ColumnSet"] : new ColumnSet(true);
-					return Response(new RetrieveResponse(), "Retrieve", "Entity", _org.RetrieveRecord(reference.LogicalName, reference.Id, columns));
+					return response(new RetrieveResponse(), "Retrieve", "Entity", _org.retrieveRecord(reference.LogicalName, reference.Id, columns));
 				case "RetrieveMultiple":
-					return Response(new RetrieveMultipleResponse(), "RetrieveMultiple", "EntityCollection", _org.RetrieveMultiple((QueryBase)parameters["Query"]));
+					return response(new RetrieveMultipleResponse(), "RetrieveMultiple", "EntityCollection", _org.retrieveMultiple((QueryBase)parameters["Query"]));
 				case "Associate":
 					var one = (EntityReference)parameters["Target"];
-					_org.Associate(one.LogicalName, one.Id, (Relationship)parameters["Relationship"], (EntityReferenceCollection)parameters["RelatedEntities"], callerId);
-					return Response(new AssociateResponse(), "Associate");
+					_org.associate(one.LogicalName, one.Id, (Relationship)parameters["Relationship"], (EntityReferenceCollection)parameters["RelatedEntities"], callerId);
+					return response(new AssociateResponse(), "Associate");
 				case "Disassociate":
 					var other = (EntityReference)parameters["Target"];
-					_org.Disassociate(other.LogicalName, other.Id, (Relationship)parameters["Relationship"], (EntityReferenceCollection)parameters["RelatedEntities"]);
-					return Response(new DisassociateResponse(), "Disassociate");
+					_org.disassociate(other.LogicalName, other.Id, (Relationship)parameters["Relationship"], (EntityReferenceCollection)parameters["RelatedEntities"]);
+					return response(new DisassociateResponse(), "Disassociate");
 				case "WhoAmI":
-					var whoAmI = Response(new OrganizationResponse(), "WhoAmI", "UserId", callerId);
+					var whoAmI = response(new OrganizationResponse(), "WhoAmI", "UserId", callerId);
 					whoAmI.Results["BusinessUnitId"] = _org.BusinessUnitId;
 					whoAmI.Results["OrganizationId"] = _org.OrganizationId;
 					return whoAmI;
 				case "ExecuteMultiple":
-					return ExecuteMultiple(request, callerId);
+					return executeMultiple(request, callerId);
 				case "ExecuteTransaction":
-					return ExecuteTransaction(request, callerId);
+					return executeTransaction(request, callerId);
 				case "RetrieveLicenseInfo":
-					throw CrmOrganization.Fault(CrmOrganization.GenericError, "The licence server stand-in refuses: no licence information is available.");
+					throw CrmOrganization.fault(CrmOrganization.GenericError, "The licence server stand-in refuses: no licence information is available.");
 				default:
-					throw CrmOrganization.Fault(CrmOrganization.GenericError, "The message " + request.RequestName + " is not supported by the stand-in organization.");
+					throw CrmOrganization.fault(CrmOrganization.GenericError, "The message " + request.RequestName + " is not supported by the stand-in organization.");
 			}
 		}
 
-		private OrganizationResponse ExecuteMultiple(OrganizationRequest request, Guid callerId)
+		private OrganizationResponse executeMultiple(OrganizationRequest request, Guid callerId)
 		{
 			var requests = (OrganizationRequestCollection)request.Parameters["Requests"];
 			var settings = request.Parameters.Contains("Settings") ? (ExecuteMultipleSettings)request.Parameters["Settings"] : new ExecuteMultipleSettings();
@@ -178,7 +178,7 @@ namespace CrmStandIn
 			{
 				try
 				{
-					var response = Dispatch(requests[i], callerId);
+					var response = dispatch(requests[i], callerId);
 					if (settings.ReturnResponses)
 					{
 						items.Add(new ExecuteMultipleResponseItem { RequestIndex = i, Response = response });
@@ -194,22 +194,22 @@ namespace CrmStandIn
 					}
 				}
 			}
-			var result = Response(new ExecuteMultipleResponse(), "ExecuteMultiple", "IsFaulted", faulted);
+			var result = response(new ExecuteMultipleResponse(), "ExecuteMultiple", "IsFaulted", faulted);
 			result.Results["Responses"] = items;
 			return result;
 		}
 
-		private OrganizationResponse ExecuteTransaction(OrganizationRequest request, Guid callerId)
+		private OrganizationResponse executeTransaction(OrganizationRequest request, Guid callerId)
 		{
 			var requests = (OrganizationRequestCollection)request.Parameters["Requests"];
-			return _org.InTransaction(() =>
+			return _org.inTransaction(() =>
 			{
 				var responses = new OrganizationResponseCollection();
 				for (var i = 0; i < requests.Count; i++)
 				{
 					try
 					{
-						responses.Add(Dispatch(requests[i], callerId));
+						responses.Add(dispatch(requests[i], callerId));
 					}
 					catch (FaultException<OrganizationServiceFault> fault)
 					{
@@ -219,11 +219,11 @@ namespace CrmStandIn
 						throw new FaultException<OrganizationServiceFault>(detail, new FaultReason(message));
 					}
 				}
-				return Response(new ExecuteTransactionResponse(), "ExecuteTransaction", "Responses", responses);
+				return response(new ExecuteTransactionResponse(), "ExecuteTransaction", "Responses", responses);
 			});
 		}
 
-		private static OrganizationResponse Response(OrganizationResponse response, string name, string key = null, object value = null)
+		private static OrganizationResponse response(OrganizationResponse response, string name, string key = null, object value = null)
 		{
 			response.ResponseName = name;
 			if (key != null)

@@ -41,15 +41,15 @@ namespace CrmStandIn
 			switch (query)
 			{
 				case QueryExpression expression:
-					return Evaluate(expression, null, table);
+					return evaluate(expression, null, table);
 				case QueryByAttribute byAttribute:
-					return Evaluate(FromQueryByAttribute(byAttribute), null, table);
+					return evaluate(fromQueryByAttribute(byAttribute), null, table);
 				case FetchExpression fetch:
 					var aggregates = new List<Aggregate>();
-					var converted = FromFetchXml(fetch.Query, aggregates);
-					return Evaluate(converted, aggregates.Count > 0 ? aggregates : null, table);
+					var converted = fromFetchXml(fetch.Query, aggregates);
+					return evaluate(converted, aggregates.Count > 0 ? aggregates : null, table);
 				default:
-					throw CrmOrganization.Fault(CrmOrganization.GenericError, "The query type " + query?.GetType().Name + " is not supported by the stand-in organization.");
+					throw CrmOrganization.fault(CrmOrganization.GenericError, "The query type " + query?.GetType().Name + " is not supported by the stand-in organization.");
 			}
 		}
 
@@ -64,11 +64,11 @@ namespace CrmStandIn
 					result[attribute.Key] = attribute.Value;
 				}
 			}
-			Format(result);
+			format(result);
 			return result;
 		}
 
-		private static void Format(Entity entity)
+		private static void format(Entity entity)
 		{
 			foreach (var attribute in entity.Attributes)
 			{
@@ -84,14 +84,14 @@ namespace CrmStandIn
 			}
 		}
 
-		private static EntityCollection Evaluate(QueryExpression query, List<Aggregate> aggregates, Func<string, Dictionary<Guid, Entity>> table)
+		private static EntityCollection evaluate(QueryExpression query, List<Aggregate> aggregates, Func<string, Dictionary<Guid, Entity>> table)
 		{
 			var rows = table(query.EntityName).Values.Select(r => new Row { [""] = r }).ToList();
 			foreach (var link in query.LinkEntities)
 			{
-				rows = Join(rows, "", link, table);
+				rows = join(rows, "", link, table);
 			}
-			rows = rows.Where(r => Matches(query.Criteria, r, "")).ToList();
+			rows = rows.Where(r => matches(query.Criteria, r, "")).ToList();
 
 			var result = new EntityCollection { EntityName = query.EntityName };
 			if (aggregates != null)
@@ -99,20 +99,20 @@ namespace CrmStandIn
 				var entity = new Entity(query.EntityName);
 				foreach (var aggregate in aggregates)
 				{
-					entity[aggregate.Alias] = new AliasedValue(aggregate.EntityName, aggregate.Attribute, Count(rows, aggregate));
+					entity[aggregate.Alias] = new AliasedValue(aggregate.EntityName, aggregate.Attribute, count(rows, aggregate));
 				}
 				result.Entities.Add(entity);
 				return result;
 			}
 
-			var orders = query.Orders.Select(o => (Alias: "", Order: o)).Concat(LinkOrders(query.LinkEntities)).ToList();
+			var orders = query.Orders.Select(o => (Alias: "", Order: o)).Concat(linkOrders(query.LinkEntities)).ToList();
 			if (orders.Count > 0)
 			{
 				rows.Sort((a, b) =>
 				{
 					foreach (var (alias, order) in orders)
 					{
-						var c = CompareValues(Value(a, alias, order.AttributeName), Value(b, alias, order.AttributeName));
+						var c = compareValues(getValue(a, alias, order.AttributeName), getValue(b, alias, order.AttributeName));
 						if (c != 0)
 						{
 							return order.OrderType == OrderType.Descending ? -c : c;
@@ -122,10 +122,10 @@ namespace CrmStandIn
 				});
 			}
 
-			var entities = rows.Select(r => ToEntity(r, query)).ToList();
+			var entities = rows.Select(r => toEntity(r, query)).ToList();
 			if (query.Distinct)
 			{
-				entities = entities.GroupBy(Key).Select(g => g.First()).ToList();
+				entities = entities.GroupBy(key).Select(g => g.First()).ToList();
 			}
 
 			var total = entities.Count;
@@ -142,36 +142,36 @@ namespace CrmStandIn
 			return result;
 		}
 
-		private static IEnumerable<(string, OrderExpression)> LinkOrders(IEnumerable<LinkEntity> links)
+		private static IEnumerable<(string, OrderExpression)> linkOrders(IEnumerable<LinkEntity> links)
 		{
 			foreach (var link in links)
 			{
 				foreach (var order in link.Orders)
 				{
-					yield return (AliasOf(link), order);
+					yield return (aliasOf(link), order);
 				}
-				foreach (var nested in LinkOrders(link.LinkEntities))
+				foreach (var nested in linkOrders(link.LinkEntities))
 				{
 					yield return nested;
 				}
 			}
 		}
 
-		private static List<Row> Join(List<Row> rows, string parentAlias, LinkEntity link, Func<string, Dictionary<Guid, Entity>> table)
+		private static List<Row> join(List<Row> rows, string parentAlias, LinkEntity link, Func<string, Dictionary<Guid, Entity>> table)
 		{
-			var alias = AliasOf(link);
-			var candidates = table(link.LinkToEntityName).Values.Where(c => Matches(link.LinkCriteria, new Row { [""] = c }, "")).ToList();
+			var alias = aliasOf(link);
+			var candidates = table(link.LinkToEntityName).Values.Where(c => matches(link.LinkCriteria, new Row { [""] = c }, "")).ToList();
 			var result = new List<Row>();
 			foreach (var row in rows)
 			{
 				var matched = new List<Row>();
 				if (row.TryGetValue(parentAlias, out var parent))
 				{
-					var from = Normalize(parent.Attributes.TryGetValue(link.LinkFromAttributeName, out var f) ? f : null);
+					var from = normalize(parent.Attributes.TryGetValue(link.LinkFromAttributeName, out var f) ? f : null);
 					foreach (var candidate in candidates)
 					{
-						var to = Normalize(candidate.Attributes.TryGetValue(link.LinkToAttributeName, out var t) ? t : null);
-						if (from != null && to != null && CompareValues(from, to) == 0)
+						var to = normalize(candidate.Attributes.TryGetValue(link.LinkToAttributeName, out var t) ? t : null);
+						if (from != null && to != null && compareValues(from, to) == 0)
 						{
 							matched.Add(new Row(row) { [alias] = candidate });
 						}
@@ -179,7 +179,7 @@ namespace CrmStandIn
 				}
 				foreach (var nested in link.LinkEntities)
 				{
-					matched = Join(matched, alias, nested, table);
+					matched = join(matched, alias, nested, table);
 				}
 				if (matched.Count > 0)
 				{
@@ -193,24 +193,24 @@ namespace CrmStandIn
 			return result;
 		}
 
-		private static string AliasOf(LinkEntity link)
+		private static string aliasOf(LinkEntity link)
 		{
 			return string.IsNullOrEmpty(link.EntityAlias) ? link.LinkToEntityName : link.EntityAlias;
 		}
 
-		private static Entity ToEntity(Row row, QueryExpression query)
+		private static Entity toEntity(Row row, QueryExpression query)
 		{
 			var entity = Project(row[""], query.ColumnSet ?? new ColumnSet(), !query.Distinct);
-			AddLinkColumns(entity, row, query.LinkEntities);
-			Format(entity);
+			addLinkColumns(entity, row, query.LinkEntities);
+			format(entity);
 			return entity;
 		}
 
-		private static void AddLinkColumns(Entity entity, Row row, IEnumerable<LinkEntity> links)
+		private static void addLinkColumns(Entity entity, Row row, IEnumerable<LinkEntity> links)
 		{
 			foreach (var link in links)
 			{
-				var alias = AliasOf(link);
+				var alias = aliasOf(link);
 				if (row.TryGetValue(alias, out var linked) && link.Columns != null)
 				{
 					foreach (var attribute in linked.Attributes)
@@ -221,16 +221,16 @@ namespace CrmStandIn
 						}
 					}
 				}
-				AddLinkColumns(entity, row, link.LinkEntities);
+				addLinkColumns(entity, row, link.LinkEntities);
 			}
 		}
 
-		private static string Key(Entity entity)
+		private static string key(Entity entity)
 		{
-			return string.Join("|", entity.Attributes.OrderBy(a => a.Key).Select(a => a.Key + "=" + Convert.ToString(Normalize(a.Value), CultureInfo.InvariantCulture)));
+			return string.Join("|", entity.Attributes.OrderBy(a => a.Key).Select(a => a.Key + "=" + Convert.ToString(normalize(a.Value), CultureInfo.InvariantCulture)));
 		}
 
-		private static int Count(List<Row> rows, Aggregate aggregate)
+		private static int count(List<Row> rows, Aggregate aggregate)
 		{
 			if (aggregate.Function == "count")
 			{
@@ -238,31 +238,31 @@ namespace CrmStandIn
 			}
 			if (aggregate.Function != "countcolumn")
 			{
-				throw CrmOrganization.Fault(CrmOrganization.GenericError, "The aggregate " + aggregate.Function + " is not supported by the stand-in organization.");
+				throw CrmOrganization.fault(CrmOrganization.GenericError, "The aggregate " + aggregate.Function + " is not supported by the stand-in organization.");
 			}
-			var values = rows.Select(r => Value(r, aggregate.EntityAlias, aggregate.Attribute)).Where(v => v != null);
+			var values = rows.Select(r => getValue(r, aggregate.EntityAlias, aggregate.Attribute)).Where(v => v != null);
 			return aggregate.Distinct ? values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture).ToLowerInvariant()).Distinct().Count() : values.Count();
 		}
 
-		private static object Value(Row row, string alias, string attribute)
+		private static object getValue(Row row, string alias, string attribute)
 		{
-			return row.TryGetValue(alias ?? "", out var entity) && entity.Attributes.TryGetValue(attribute, out var value) ? Normalize(value) : null;
+			return row.TryGetValue(alias ?? "", out var entity) && entity.Attributes.TryGetValue(attribute, out var value) ? normalize(value) : null;
 		}
 
-		private static bool Matches(FilterExpression filter, Row row, string defaultAlias)
+		private static bool matches(FilterExpression filter, Row row, string defaultAlias)
 		{
 			if (filter == null)
 			{
 				return true;
 			}
-			var results = filter.Conditions.Select(c => Matches(c, row, defaultAlias)).Concat(filter.Filters.Select(f => Matches(f, row, defaultAlias)));
+			var results = filter.Conditions.Select(c => matches(c, row, defaultAlias)).Concat(filter.Filters.Select(f => matches(f, row, defaultAlias)));
 			return filter.FilterOperator == LogicalOperator.Or ? !results.Any() || results.Any(r => r) : results.All(r => r);
 		}
 
-		private static bool Matches(ConditionExpression condition, Row row, string defaultAlias)
+		private static bool matches(ConditionExpression condition, Row row, string defaultAlias)
 		{
-			var value = Value(row, defaultAlias, condition.AttributeName);
-			var values = condition.Values.SelectMany(v => v is IEnumerable list && !(v is string) ? list.Cast<object>() : new[] { v }).Select(v => ConvertTo(Normalize(v), value)).ToList();
+			var value = getValue(row, defaultAlias, condition.AttributeName);
+			var values = condition.Values.SelectMany(v => v is IEnumerable list && !(v is string) ? list.Cast<object>() : new[] { v }).Select(v => convertTo(normalize(v), value)).ToList();
 			switch (condition.Operator)
 			{
 				case ConditionOperator.Null:
@@ -277,43 +277,43 @@ namespace CrmStandIn
 			switch (condition.Operator)
 			{
 				case ConditionOperator.Equal:
-					return CompareValues(value, values[0]) == 0;
+					return compareValues(value, values[0]) == 0;
 				case ConditionOperator.NotEqual:
-					return CompareValues(value, values[0]) != 0;
+					return compareValues(value, values[0]) != 0;
 				case ConditionOperator.GreaterThan:
-					return CompareValues(value, values[0]) > 0;
+					return compareValues(value, values[0]) > 0;
 				case ConditionOperator.GreaterEqual:
-					return CompareValues(value, values[0]) >= 0;
+					return compareValues(value, values[0]) >= 0;
 				case ConditionOperator.LessThan:
-					return CompareValues(value, values[0]) < 0;
+					return compareValues(value, values[0]) < 0;
 				case ConditionOperator.LessEqual:
-					return CompareValues(value, values[0]) <= 0;
+					return compareValues(value, values[0]) <= 0;
 				case ConditionOperator.In:
-					return values.Any(v => CompareValues(value, v) == 0);
+					return values.Any(v => compareValues(value, v) == 0);
 				case ConditionOperator.Between:
-					return CompareValues(value, values[0]) >= 0 && CompareValues(value, values[1]) <= 0;
+					return compareValues(value, values[0]) >= 0 && compareValues(value, values[1]) <= 0;
 				case ConditionOperator.Like:
-					return IsLike(value, values[0]);
+					return isLike(value, values[0]);
 				case ConditionOperator.NotLike:
-					return !IsLike(value, values[0]);
+					return !isLike(value, values[0]);
 				default:
-					throw CrmOrganization.Fault(CrmOrganization.GenericError, "The condition operator " + condition.Operator + " is not supported by the stand-in organization.");
+					throw CrmOrganization.fault(CrmOrganization.GenericError, "The condition operator " + condition.Operator + " is not supported by the stand-in organization.");
 			}
 		}
 
-		private static bool IsLike(object value, object pattern)
+		private static bool isLike(object value, object pattern)
 		{
 			var regex = "^" + Regex.Escape(Convert.ToString(pattern, CultureInfo.InvariantCulture)).Replace("%", ".*") + "$";
 			return Regex.IsMatch(Convert.ToString(value, CultureInfo.InvariantCulture), regex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		}
 
 		// Reduces SDK values to comparable ones: lookups to their id, option sets and money to numbers, numbers to decimal.
-		private static object Normalize(object value)
+		private static object normalize(object value)
 		{
 			switch (value)
 			{
 				case AliasedValue aliased:
-					return Normalize(aliased.Value);
+					return normalize(aliased.Value);
 				case EntityReference reference:
 					return reference.Id;
 				case OptionSetValue option:
@@ -333,7 +333,7 @@ namespace CrmStandIn
 		}
 
 		// Converts a condition value to the type of the stored value it is compared with.
-		private static object ConvertTo(object value, object stored)
+		private static object convertTo(object value, object stored)
 		{
 			if (value == null || stored == null || value.GetType() == stored.GetType())
 			{
@@ -362,7 +362,7 @@ namespace CrmStandIn
 			return value;
 		}
 
-		private static int CompareValues(object a, object b)
+		private static int compareValues(object a, object b)
 		{
 			if (a == null || b == null)
 			{
@@ -379,7 +379,7 @@ namespace CrmStandIn
 			return ((IComparable)a).CompareTo(b);
 		}
 
-		private static QueryExpression FromQueryByAttribute(QueryByAttribute query)
+		private static QueryExpression fromQueryByAttribute(QueryByAttribute query)
 		{
 			var expression = new QueryExpression(query.EntityName) { ColumnSet = query.ColumnSet, PageInfo = query.PageInfo };
 			for (var i = 0; i < query.Attributes.Count; i++)
@@ -390,7 +390,7 @@ namespace CrmStandIn
 			return expression;
 		}
 
-		private static QueryExpression FromFetchXml(string fetchXml, List<Aggregate> aggregates)
+		private static QueryExpression fromFetchXml(string fetchXml, List<Aggregate> aggregates)
 		{
 			var fetch = XElement.Parse(fetchXml);
 			var entity = fetch.Element("entity");
@@ -408,11 +408,11 @@ namespace CrmStandIn
 				};
 			}
 			var isAggregate = (bool?)fetch.Attribute("aggregate") ?? false;
-			ReadFetchNode(entity, query.ColumnSet, query.Criteria, query.Orders, query.LinkEntities, null, query.EntityName, isAggregate ? aggregates : null);
+			readFetchNode(entity, query.ColumnSet, query.Criteria, query.Orders, query.LinkEntities, null, query.EntityName, isAggregate ? aggregates : null);
 			return query;
 		}
 
-		private static void ReadFetchNode(XElement node, ColumnSet columns, FilterExpression criteria, DataCollection<OrderExpression> orders, DataCollection<LinkEntity> links, string alias, string entityName, List<Aggregate> aggregates)
+		private static void readFetchNode(XElement node, ColumnSet columns, FilterExpression criteria, DataCollection<OrderExpression> orders, DataCollection<LinkEntity> links, string alias, string entityName, List<Aggregate> aggregates)
 		{
 			foreach (var element in node.Elements())
 			{
@@ -441,7 +441,7 @@ namespace CrmStandIn
 						}
 						break;
 					case "filter":
-						criteria.AddFilter(ReadFilter(element));
+						criteria.AddFilter(readFilter(element));
 						break;
 					case "order":
 						orders.Add(new OrderExpression((string)element.Attribute("attribute"), ((bool?)element.Attribute("descending") ?? false) ? OrderType.Descending : OrderType.Ascending));
@@ -457,21 +457,21 @@ namespace CrmStandIn
 							JoinOperator = (string)element.Attribute("link-type") == "outer" ? JoinOperator.LeftOuter : JoinOperator.Inner,
 							Columns = new ColumnSet()
 						};
-						ReadFetchNode(element, link.Columns, link.LinkCriteria, link.Orders, link.LinkEntities, AliasOf(link), link.LinkToEntityName, aggregates);
+						readFetchNode(element, link.Columns, link.LinkCriteria, link.Orders, link.LinkEntities, aliasOf(link), link.LinkToEntityName, aggregates);
 						links.Add(link);
 						break;
 				}
 			}
 		}
 
-		private static FilterExpression ReadFilter(XElement element)
+		private static FilterExpression readFilter(XElement element)
 		{
 			var filter = new FilterExpression((string)element.Attribute("type") == "or" ? LogicalOperator.Or : LogicalOperator.And);
 			foreach (var child in element.Elements())
 			{
 				if (child.Name.LocalName == "filter")
 				{
-					filter.AddFilter(ReadFilter(child));
+					filter.AddFilter(readFilter(child));
 				}
 				else if (child.Name.LocalName == "condition")
 				{
@@ -480,13 +480,13 @@ namespace CrmStandIn
 					{
 						values.Insert(0, (string)child.Attribute("value"));
 					}
-					filter.AddCondition(new ConditionExpression((string)child.Attribute("attribute"), FetchOperator((string)child.Attribute("operator")), values.ToArray()));
+					filter.AddCondition(new ConditionExpression((string)child.Attribute("attribute"), fetchOperator((string)child.Attribute("operator")), values.ToArray()));
 				}
 			}
 			return filter;
 		}
 
-		private static ConditionOperator FetchOperator(string name)
+		private static ConditionOperator fetchOperator(string name)
 		{
 			switch (name)
 			{
@@ -503,7 +503,7 @@ namespace CrmStandIn
 				case "in": return ConditionOperator.In;
 				case "between": return ConditionOperator.Between;
 				default:
-					throw CrmOrganization.Fault(CrmOrganization.GenericError, "The fetch operator " + name + " is not supported by the stand-in organization.");
+					throw CrmOrganization.fault(CrmOrganization.GenericError, "The fetch operator " + name + " is not supported by the stand-in organization.");
 			}
 		}
 	}

@@ -30,7 +30,7 @@ namespace CrmStandIn
 		public void Start()
 		{
 			_listener.Start();
-			_thread = new Thread(Listen) { IsBackground = true, Name = "CrmStandIn Web API" };
+			_thread = new Thread(listen) { IsBackground = true, Name = "CrmStandIn Web API" };
 			_thread.Start();
 		}
 
@@ -44,7 +44,7 @@ namespace CrmStandIn
 			_thread?.Join(TimeSpan.FromSeconds(5));
 		}
 
-		private void Listen()
+		private void listen()
 		{
 			while (true)
 			{
@@ -61,24 +61,24 @@ namespace CrmStandIn
 					}
 					continue;
 				}
-				ThreadPool.QueueUserWorkItem(_ => Handle(context));
+				ThreadPool.QueueUserWorkItem(_ => handle(context));
 			}
 		}
 
-		private void Handle(HttpListenerContext context)
+		private void handle(HttpListenerContext context)
 		{
 			var request = context.Request;
 			var response = context.Response;
 			try
 			{
-				if (_org.TakeFailure(out var failure))
+				if (_org.takeFailure(out var failure))
 				{
-					Error(response, failure, "0x80040216", "The stand-in organization was told to fail this request.");
+					error(response, failure, "0x80040216", "The stand-in organization was told to fail this request.");
 					return;
 				}
-				if (!_org.IsTokenAccepted(request.Headers["Authorization"]))
+				if (!_org.isTokenAccepted(request.Headers["Authorization"]))
 				{
-					Error(response, HttpStatusCode.Unauthorized, "0x8006088a", "Unauthorized: the bearer token is not valid.");
+					error(response, HttpStatusCode.Unauthorized, "0x8006088a", "Unauthorized: the bearer token is not valid.");
 					return;
 				}
 				var callerId = Guid.TryParse(request.Headers["MSCRMCallerID"], out var impersonated) ? impersonated : _org.UserId;
@@ -87,57 +87,57 @@ namespace CrmStandIn
 
 				if (request.HttpMethod == "POST" && path == "RecalculatePrice")
 				{
-					var body = ReadBody(request);
-					if (!_org.RecalculatePrice((string)body["entityLogicalName"], Guid.Parse((string)body["entityId"])))
+					var body = readBody(request);
+					if (!_org.recalculatePrice((string)body["entityLogicalName"], Guid.Parse((string)body["entityId"])))
 					{
-						Error(response, HttpStatusCode.NotFound, "0x80040217", (string)body["entityLogicalName"] + " With Id = " + (string)body["entityId"] + " Does Not Exist");
+						error(response, HttpStatusCode.NotFound, "0x80040217", (string)body["entityLogicalName"] + " With Id = " + (string)body["entityId"] + " Does Not Exist");
 						return;
 					}
-					Reply(response, HttpStatusCode.NoContent);
+					reply(response, HttpStatusCode.NoContent);
 				}
 				else if (request.HttpMethod == "POST" && Regex.IsMatch(path, "^[A-Za-z0-9_]+$"))
 				{
-					var entity = ToEntity(LogicalName(path), ReadBody(request));
-					var id = _org.CreateRecord(entity, callerId);
+					var entity = toEntity(toLogicalName(path), readBody(request));
+					var id = _org.createRecord(entity, callerId);
 					response.Headers["OData-EntityId"] = _org.WebApiUrl + path + "(" + id + ")";
-					Reply(response, HttpStatusCode.NoContent);
+					reply(response, HttpStatusCode.NoContent);
 				}
 				else if (request.HttpMethod == "PATCH" && record.Success)
 				{
-					var logicalName = LogicalName(record.Groups["set"].Value);
+					var logicalName = toLogicalName(record.Groups["set"].Value);
 					var id = Guid.Parse(record.Groups["id"].Value);
-					var exists = _org.Exists(logicalName, id);
+					var exists = _org.exists(logicalName, id);
 					if (!exists && request.Headers["If-Match"] == "*")
 					{
-						Error(response, HttpStatusCode.NotFound, "0x80040217", logicalName + " With Id = " + id + " Does Not Exist");
+						error(response, HttpStatusCode.NotFound, "0x80040217", logicalName + " With Id = " + id + " Does Not Exist");
 						return;
 					}
 					if (exists && request.Headers["If-None-Match"] == "*")
 					{
-						Error(response, HttpStatusCode.PreconditionFailed, "0x80040237", "A record with matching key values already exists.");
+						error(response, HttpStatusCode.PreconditionFailed, "0x80040237", "A record with matching key values already exists.");
 						return;
 					}
-					var entity = ToEntity(logicalName, ReadBody(request));
+					var entity = toEntity(logicalName, readBody(request));
 					entity.Id = id;
 					if (exists)
 					{
-						_org.UpdateRecord(entity, callerId);
+						_org.updateRecord(entity, callerId);
 					}
 					else
 					{
-						_org.CreateRecord(entity, callerId);
+						_org.createRecord(entity, callerId);
 					}
 					response.Headers["OData-EntityId"] = _org.WebApiUrl + path;
-					Reply(response, HttpStatusCode.NoContent);
+					reply(response, HttpStatusCode.NoContent);
 				}
 				else if (request.HttpMethod == "DELETE" && record.Success)
 				{
-					_org.DeleteRecord(LogicalName(record.Groups["set"].Value), Guid.Parse(record.Groups["id"].Value));
-					Reply(response, HttpStatusCode.NoContent);
+					_org.deleteRecord(toLogicalName(record.Groups["set"].Value), Guid.Parse(record.Groups["id"].Value));
+					reply(response, HttpStatusCode.NoContent);
 				}
 				else
 				{
-					Error(response, HttpStatusCode.NotFound, "0x8006088a", "Resource not found for the segment '" + path + "'.");
+					error(response, HttpStatusCode.NotFound, "0x8006088a", "Resource not found for the segment '" + path + "'.");
 				}
 			}
 			catch (FaultException<OrganizationServiceFault> fault)
@@ -145,15 +145,15 @@ namespace CrmStandIn
 				var status = fault.Detail.ErrorCode == CrmOrganization.DoesNotExist ? HttpStatusCode.NotFound
 					: fault.Detail.ErrorCode == CrmOrganization.DuplicateRecord ? HttpStatusCode.PreconditionFailed
 					: HttpStatusCode.BadRequest;
-				Error(response, status, "0x" + fault.Detail.ErrorCode.ToString("x8"), fault.Detail.Message);
+				error(response, status, "0x" + fault.Detail.ErrorCode.ToString("x8"), fault.Detail.Message);
 			}
 			catch (Exception ex)
 			{
-				Error(response, HttpStatusCode.BadRequest, "0x80040216", ex.Message);
+				error(response, HttpStatusCode.BadRequest, "0x80040216", ex.Message);
 			}
 		}
 
-		private static JObject ReadBody(HttpListenerRequest request)
+		private static JObject readBody(HttpListenerRequest request)
 		{
 			using (var reader = new StreamReader(request.InputStream, request.ContentEncoding ?? Encoding.UTF8))
 			{
@@ -163,7 +163,7 @@ namespace CrmStandIn
 		}
 
 		// Turns a Web API JSON body into an Entity: @odata.bind properties become lookups, arrays related records.
-		private Entity ToEntity(string logicalName, JObject body)
+		private Entity toEntity(string logicalName, JObject body)
 		{
 			var entity = new Entity(logicalName);
 			foreach (var property in body.Properties())
@@ -173,7 +173,7 @@ namespace CrmStandIn
 				if (name.EndsWith("@odata.bind", StringComparison.Ordinal))
 				{
 					var target = value.Type == JTokenType.Null ? null : Regex.Match((string)value, @"(?<set>[A-Za-z0-9_]+)\((?<id>[0-9A-Fa-f-]{36})\)\s*$");
-					entity[name.Substring(0, name.IndexOf('@'))] = target == null ? null : new EntityReference(LogicalName(target.Groups["set"].Value), Guid.Parse(target.Groups["id"].Value));
+					entity[name.Substring(0, name.IndexOf('@'))] = target == null ? null : new EntityReference(toLogicalName(target.Groups["set"].Value), Guid.Parse(target.Groups["id"].Value));
 				}
 				else if (name.Contains("@"))
 				{
@@ -186,8 +186,8 @@ namespace CrmStandIn
 					{
 						var child = (JObject)item;
 						var type = (string)child["@odata.type"];
-						var childName = type != null ? type.Substring(type.LastIndexOf('.') + 1) : LogicalName(name);
-						collection.Entities.Add(ToEntity(childName, child));
+						var childName = type != null ? type.Substring(type.LastIndexOf('.') + 1) : toLogicalName(name);
+						collection.Entities.Add(toEntity(childName, child));
 					}
 					entity.RelatedEntities[new Relationship(name)] = collection;
 				}
@@ -197,13 +197,13 @@ namespace CrmStandIn
 				}
 				else
 				{
-					entity[name] = ToValue(value);
+					entity[name] = toValue(value);
 				}
 			}
 			return entity;
 		}
 
-		private static object ToValue(JToken value)
+		private static object toValue(JToken value)
 		{
 			switch (value.Type)
 			{
@@ -223,21 +223,21 @@ namespace CrmStandIn
 		}
 
 		// Inverse of the library's plural rule: -ies → -y; -ses, -xes, -ches, -shes → drop -es; else drop -s.
-		private static string LogicalName(string plural)
+		private static string toLogicalName(string plural)
 		{
 			return plural.EndsWith("ies") ? plural.Substring(0, plural.Length - 3) + "y"
 				: Regex.IsMatch(plural, "(s|x|ch|sh)es$") ? plural.Substring(0, plural.Length - 2)
 				: plural.EndsWith("s") ? plural.Substring(0, plural.Length - 1) : plural;
 		}
 
-		private static void Reply(HttpListenerResponse response, HttpStatusCode status)
+		private static void reply(HttpListenerResponse response, HttpStatusCode status)
 		{
 			response.StatusCode = (int)status;
 			response.ContentLength64 = 0;
 			response.Close();
 		}
 
-		private static void Error(HttpListenerResponse response, HttpStatusCode status, string code, string message)
+		private static void error(HttpListenerResponse response, HttpStatusCode status, string code, string message)
 		{
 			var body = Encoding.UTF8.GetBytes(new JObject { ["error"] = new JObject { ["code"] = code, ["message"] = message } }.ToString(Formatting.None));
 			response.StatusCode = (int)status;

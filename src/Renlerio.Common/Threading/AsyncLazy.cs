@@ -4,9 +4,6 @@ using System.Threading.Tasks;
 
 namespace Renlerio.Common.Threading
 {
-    /// <summary>
-    /// A value made once, on first use, by a synchronous or an asynchronous factory; it is awaited.
-    /// </summary>
     public class AsyncLazy<T> : Lazy<Task<T>>
     {
         public AsyncLazy(Func<T> valueFactory)

@@ -5,9 +5,6 @@ using System.Text;
 
 namespace Renlerio.Common.Utility
 {
-    /// <summary>
-    /// Text compression to Base64: GZip, and the legacy raw Deflate format.
-    /// </summary>
     public static class CompressionUtil
     {
         public static CompressionResult CompressToBase64(string text, out string base64)
@@ -49,9 +46,6 @@ namespace Renlerio.Common.Utility
             }
         }
 
-        /// <summary>
-        /// Reads text compressed the legacy way: raw Deflate, then Base64.
-        /// </summary>
         public static string Decompress_Deprecated(string base64)
         {
             var bytes = Convert.FromBase64String(base64);

@@ -2,9 +2,6 @@ using System;
 
 namespace Renlerio.Common.Utility
 {
-    /// <summary>
-    /// Guid helpers.
-    /// </summary>
     public static class GuidExt
     {
         public static bool IsEmpty(this Guid value)

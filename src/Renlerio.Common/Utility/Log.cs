@@ -4,10 +4,7 @@ using Renlerio.Common.Configuration;
 
 namespace Renlerio.Common.Utility
 {
-    /// <summary>
-    /// The product's log; it writes through <see cref="Trace"/>.  Diagnostic messages are written
-    /// when their level is at most the configured <see cref="ExpSettings.Diagnostics"/> level.
-    /// </summary>
+    // Diagnostic messages are written when their level is at most ExpSettings.Diagnostics.Level.
     public static class Log
     {
         public static void WriteDiag(string message)

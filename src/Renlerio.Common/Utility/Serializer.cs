@@ -4,9 +4,6 @@ using System.Xml.Serialization;
 
 namespace Renlerio.Common.Utility
 {
-    /// <summary>
-    /// XML serialization of objects to and from streams.
-    /// </summary>
     public static class Serializer
     {
         public static void ToXml(object value, Stream stream, bool indent)

@@ -3,14 +3,9 @@ using System.Collections.Generic;
 
 namespace Renlerio.Common.Utility
 {
-    /// <summary>
-    /// String helpers.
-    /// </summary>
     public static class StringExt
     {
-        /// <summary>
-        /// Whether <paramref name="value"/> ends with <paramref name="suffix"/>, ignoring case and a trailing slash.
-        /// </summary>
+        // Ignores case and a trailing slash.
         public static bool EndsWith(string value, string suffix)
         {
             return value != null && value.TrimSlash().EndsWith(suffix, StringComparison.OrdinalIgnoreCase);
@@ -21,17 +16,12 @@ namespace Renlerio.Common.Utility
             return value.TrimEnd('/');
         }
 
-        /// <summary>
-        /// Compares two strings ignoring case, white space and periods (as CRM and Windows spell time zone names).
-        /// </summary>
+        // Ignores case, white space and periods, as CRM and Windows spell time zone names differently.
         public static bool AreEqual(this string value, string other)
         {
             return value != null && other != null && string.Equals(normalize(value), normalize(other), StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>
-        /// Splits a string into consecutive chunks of at most <paramref name="chunkSize"/> characters.
-        /// </summary>
         public static string[] Split(this string value, int chunkSize)
         {
             var chunks = new List<string>();

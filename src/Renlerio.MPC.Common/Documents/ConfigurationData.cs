@@ -1,8 +1,5 @@
 namespace Renlerio.MPC.Common.Documents
 {
-    /// <summary>
-    /// The header of a stored configuration: its sizes, revision, line item and chunk counts.
-    /// </summary>
     public class ConfigurationData
     {
         public ConfigurationData(int compressedLength, int totalLength, string rawConfiguration)
@@ -26,9 +23,6 @@ namespace Renlerio.MPC.Common.Documents
         public int ConfigCount { get; }
         public int ChunkCount { get; }
 
-        /// <summary>
-        /// The configuration as stored (compressed or not); null when not read.
-        /// </summary>
         public string RawConfiguration { get; }
     }
 }

@@ -2,9 +2,6 @@ using System;
 
 namespace Renlerio.MSCrm.Core.Exceptions
 {
-    /// <summary>
-    /// A CRM call failed.
-    /// </summary>
     public class CrmException : Exception
     {
         public CrmException(string message)

@@ -1,8 +1,5 @@
 namespace Renlerio.MSCrm.Core.Query
 {
-    /// <summary>
-    /// The columns a query returns; <see cref="All"/> for every column.
-    /// </summary>
     public class CrmColumnSet
     {
         public static readonly CrmColumnSet All = new CrmColumnSet();

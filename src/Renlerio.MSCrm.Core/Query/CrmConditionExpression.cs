@@ -1,8 +1,5 @@
 namespace Renlerio.MSCrm.Core.Query
 {
-    /// <summary>
-    /// A condition on an attribute of a query.
-    /// </summary>
     public class CrmConditionExpression
     {
         public CrmConditionExpression(string attributeName, CrmConditionOperator conditionOperator, params object[] values)

@@ -1,8 +1,5 @@
 namespace Renlerio.MSCrm.Core.Query
 {
-    /// <summary>
-    /// The condition operators of a query; named as the CRM SDK's.
-    /// </summary>
     public enum CrmConditionOperator
     {
         Equal,

@@ -3,9 +3,6 @@ using Microsoft.Xrm.Sdk.Query;
 
 namespace Renlerio.MSCrm.Core.Query
 {
-    /// <summary>
-    /// Conditions and nested filters joined by a logical operator.
-    /// </summary>
     public class CrmFilterExpression
     {
         public CrmFilterExpression(LogicalOperator filterOperator)
@@ -13,7 +10,7 @@ namespace Renlerio.MSCrm.Core.Query
             FilterOperator = filterOperator;
         }
 
-        public LogicalOperator FilterOperator { get; set; }
+        public LogicalOperator FilterOperator { get; }
         public IList<CrmConditionExpression> Conditions { get; } = new List<CrmConditionExpression>();
         public IList<CrmFilterExpression> Filters { get; } = new List<CrmFilterExpression>();
     }

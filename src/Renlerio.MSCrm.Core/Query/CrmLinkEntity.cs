@@ -1,8 +1,5 @@
 namespace Renlerio.MSCrm.Core.Query
 {
-    /// <summary>
-    /// An entity joined to a query.
-    /// </summary>
     public class CrmLinkEntity
     {
         public CrmLinkEntity(string linkFromEntityName, string linkToEntityName, string linkFromAttributeName, string linkToAttributeName, CrmJoinOperator joinOperator)
@@ -14,11 +11,11 @@ namespace Renlerio.MSCrm.Core.Query
             JoinOperator = joinOperator;
         }
 
-        public string LinkFromEntityName { get; set; }
-        public string LinkToEntityName { get; set; }
-        public string LinkFromAttributeName { get; set; }
-        public string LinkToAttributeName { get; set; }
-        public CrmJoinOperator JoinOperator { get; set; }
+        public string LinkFromEntityName { get; }
+        public string LinkToEntityName { get; }
+        public string LinkFromAttributeName { get; }
+        public string LinkToAttributeName { get; }
+        public CrmJoinOperator JoinOperator { get; }
         public CrmColumnSet Columns { get; set; } = new CrmColumnSet();
         public string EntityAlias { get; set; }
         public CrmFilterExpression LinkCriteria { get; set; }

@@ -2,9 +2,6 @@ using Microsoft.Xrm.Sdk.Query;
 
 namespace Renlerio.MSCrm.Core.Query
 {
-    /// <summary>
-    /// A sort attribute and direction of a query.
-    /// </summary>
     public class CrmOrderExpression
     {
         public CrmOrderExpression(string attributeName, OrderType orderType)

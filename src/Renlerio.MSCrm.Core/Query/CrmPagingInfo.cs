@@ -1,8 +1,5 @@
 namespace Renlerio.MSCrm.Core.Query
 {
-    /// <summary>
-    /// The page of a query's results to return.
-    /// </summary>
     public class CrmPagingInfo
     {
         public int Count { get; set; }

@@ -3,9 +3,6 @@ using Renlerio.Common.Utility;
 
 namespace Renlerio.MSCrm.Core.Query
 {
-    /// <summary>
-    /// A query for the records whose attributes equal given values.
-    /// </summary>
     public class CrmQueryByAttribute : CrmQueryBase
     {
         private readonly List<Pair<string, object>> _attributes = new List<Pair<string, object>>();

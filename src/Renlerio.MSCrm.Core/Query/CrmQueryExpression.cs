@@ -1,8 +1,5 @@
 namespace Renlerio.MSCrm.Core.Query
 {
-    /// <summary>
-    /// A query with criteria and linked entities.
-    /// </summary>
     public class CrmQueryExpression : CrmQueryBase
     {
         public CrmQueryExpression(string entityName)

@@ -3,9 +3,6 @@ using Renlerio.MPC.Common.Integration.MSCrm;
 
 namespace Renlerio.MSCrm.Core.Sys
 {
-    /// <summary>
-    /// Saves or deletes a <see cref="CrmEntity"/> through a proxy and reports the outcome.
-    /// </summary>
     public static class CrmEntityDataEngine
     {
         public static Result SaveEntity(ICrmServiceProxy proxy, CrmServiceProxyCallContext callContext, CrmEntity entity)

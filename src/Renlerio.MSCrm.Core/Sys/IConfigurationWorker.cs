@@ -4,9 +4,6 @@ using Renlerio.MPC.Common.Integration.MSCrm;
 
 namespace Renlerio.MSCrm.Core.Sys
 {
-    /// <summary>
-    /// Stores the configuration document of a CRM record (exp_configuration with its chunks).
-    /// </summary>
     public interface IConfigurationWorker
     {
         ConfigurationData GetConfigurationHeader(ICrmServiceProxy proxy, CrmName configuredEntityName, Guid configuredEntityId);

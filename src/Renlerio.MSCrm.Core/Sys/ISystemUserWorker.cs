@@ -3,9 +3,6 @@ using Renlerio.MPC.Common.Integration.MSCrm;
 
 namespace Renlerio.MSCrm.Core.Sys
 {
-    /// <summary>
-    /// Grants and removes security roles of CRM users.
-    /// </summary>
     public interface ISystemUserWorker
     {
         void AssociateUserWithSecurityRole(ICrmServiceProxy proxy, CrmWhoAmI user, Guid securityRoleId);

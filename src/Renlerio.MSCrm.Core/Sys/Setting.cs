@@ -2,9 +2,6 @@ using System;
 
 namespace Renlerio.MSCrm.Core.Sys
 {
-    /// <summary>
-    /// A named setting value; a new setting has an empty id.
-    /// </summary>
     public class Setting
     {
         private string _value;
@@ -31,9 +28,6 @@ namespace Renlerio.MSCrm.Core.Sys
             }
         }
 
-        /// <summary>
-        /// Whether the setting changed since it was loaded or committed.
-        /// </summary>
         public bool IsDirty { get; private set; }
 
         public bool IsMarkedForDeletion { get; private set; }
@@ -43,9 +37,6 @@ namespace Renlerio.MSCrm.Core.Sys
             IsMarkedForDeletion = true;
         }
 
-        /// <summary>
-        /// Records the id the setting was committed under.
-        /// </summary>
         public void SetId(Guid id)
         {
             Id = id;

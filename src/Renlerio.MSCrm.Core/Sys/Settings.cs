@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace Renlerio.MSCrm.Core.Sys
 {
-    /// <summary>
-    /// The product's settings.
-    /// </summary>
     public class Settings
     {
         private readonly List<Setting> _settings = new List<Setting>();

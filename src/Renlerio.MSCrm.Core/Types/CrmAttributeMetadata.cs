@@ -3,9 +3,6 @@ using Microsoft.Xrm.Sdk.Metadata;
 
 namespace Renlerio.MSCrm.Core.Types
 {
-    /// <summary>
-    /// The metadata of a CRM attribute.
-    /// </summary>
     public class CrmAttributeMetadata
     {
         public string LogicalName { get; set; }
@@ -25,9 +22,6 @@ namespace Renlerio.MSCrm.Core.Types
         public Guid MetadataId { get; set; }
     }
 
-    /// <summary>
-    /// The metadata of a lookup attribute.
-    /// </summary>
     public class CrmLookupAttributeMetadata : CrmAttributeMetadata
     {
         public string[] Targets { get; set; }

@@ -4,9 +4,6 @@ using Renlerio.MPC.Common.Integration.MSCrm;
 
 namespace Renlerio.MSCrm.Core.Types
 {
-    /// <summary>
-    /// The metadata of a CRM entity.
-    /// </summary>
     public class CrmEntityMetadata
     {
         public CrmName LogicalName { get; set; }

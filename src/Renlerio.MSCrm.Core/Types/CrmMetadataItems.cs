@@ -2,9 +2,6 @@ using Microsoft.Xrm.Sdk.Metadata;
 
 namespace Renlerio.MSCrm.Core.Types
 {
-    /// <summary>
-    /// Which parts of an entity's metadata to read.
-    /// </summary>
     public struct CrmMetadataItems
     {
         public static readonly CrmMetadataItems Entity = new CrmMetadataItems(EntityFilters.Entity);

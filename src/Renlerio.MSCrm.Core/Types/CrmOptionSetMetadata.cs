@@ -2,9 +2,6 @@ using System;
 
 namespace Renlerio.MSCrm.Core.Types
 {
-    /// <summary>
-    /// The metadata of an option set attribute.
-    /// </summary>
     public class CrmOptionSetMetadata
     {
         public string DisplayName { get; set; }
@@ -16,9 +13,6 @@ namespace Renlerio.MSCrm.Core.Types
         public CrmOption[] Options { get; set; }
     }
 
-    /// <summary>
-    /// An option of an option set; State is the state of a status option.
-    /// </summary>
     public class CrmOption
     {
         public string Label { get; set; }

@@ -4,9 +4,6 @@ using Renlerio.MPC.Common.Integration.MSCrm;
 
 namespace Renlerio.MSCrm.Core.Types
 {
-    /// <summary>
-    /// The metadata of a CRM relationship.
-    /// </summary>
     public abstract class CrmRelationshipMetadataBase
     {
         public Guid MetadataId { get; set; }
@@ -34,9 +31,6 @@ namespace Renlerio.MSCrm.Core.Types
         public CrmCascadeConfiguration CascadeConfiguration { get; set; }
     }
 
-    /// <summary>
-    /// What a relationship's actions on the referenced record do to the referencing records.
-    /// </summary>
     public class CrmCascadeConfiguration
     {
         public CascadeType Assign { get; set; }

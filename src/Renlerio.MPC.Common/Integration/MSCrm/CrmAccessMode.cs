@@ -1,8 +1,5 @@
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// The access mode of a CRM user (systemuser.accessmode).
-    /// </summary>
     public enum CrmAccessMode
     {
         ReadWrite = 0,

@@ -1,8 +1,5 @@
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// The credentials of a device registered for CRM Online.
-    /// </summary>
     public class CrmDeviceInfo
     {
         public string Id { get; set; }

@@ -2,9 +2,6 @@ using Renlerio.MSCrm.Core;
 
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// One page of a paged query.
-    /// </summary>
     public class CrmEntityPage
     {
         public CrmEntityPage(CrmEntity[] entities, bool moreRecords, string pagingCookie, int totalRecordCount)

@@ -1,8 +1,5 @@
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// CRM fault codes (OrganizationServiceFault.ErrorCode).
-    /// </summary>
     public enum CrmErrorCodes
     {
         ENTITY_DOES_NOT_EXIST = unchecked((int)0x80040217),

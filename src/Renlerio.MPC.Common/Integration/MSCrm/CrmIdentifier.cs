@@ -3,9 +3,6 @@ using System.Net;
 
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// The connection settings of a CRM organization.
-    /// </summary>
     public class CrmIdentifier : ICrmIdentifier
     {
         private const string OnlineDomain = ".dynamics.com";
@@ -24,18 +21,13 @@ namespace Renlerio.MPC.Common.Integration.MSCrm
             return MemberwiseClone();
         }
 
-        /// <summary>
-        /// Tells the authentication mode from a CRM url: CRM Online is reached by federation; other urls are unknown.
-        /// </summary>
+        // CRM Online is reached by federation; other urls are unknown.
         public static MSCrmAuthMode GetCrmAuthMode(string url)
         {
             var host = new Uri(url).Host;
             return host.EndsWith(OnlineDomain, StringComparison.OrdinalIgnoreCase) ? MSCrmAuthMode.Federation : MSCrmAuthMode.Unknown;
         }
 
-        /// <summary>
-        /// The discovery service url of the CRM Online region that serves the given url.
-        /// </summary>
         public static string GetDefaultDiscoveryUrl(MSCrmVersion version, string url)
         {
             var host = new Uri(url).Host;

@@ -3,9 +3,6 @@ using System.Diagnostics;
 
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// The log of the CRM integration; it writes through <see cref="Trace"/>.
-    /// </summary>
     public static class CrmLog
     {
         public static void LogException(Exception exception, string message, string details = null)

@@ -1,10 +1,5 @@
-using System;
-
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// The logical name of a CRM entity.
-    /// </summary>
     public sealed class CrmName
     {
         public static readonly CrmName systemuser = new CrmName("systemuser");
@@ -15,18 +10,11 @@ namespace Renlerio.MPC.Common.Integration.MSCrm
 
         public CrmName(string logicalName)
         {
-            if (string.IsNullOrEmpty(logicalName)) throw new ArgumentNullException(nameof(logicalName));
             Value = logicalName;
         }
 
-        /// <summary>
-        /// The entity's logical name.
-        /// </summary>
         public string Value { get; }
 
-        /// <summary>
-        /// The entity set name used by the Web API (the plural of the logical name).
-        /// </summary>
         public string PluralValue
         {
             get

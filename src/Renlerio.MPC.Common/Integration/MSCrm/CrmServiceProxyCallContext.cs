@@ -1,8 +1,5 @@
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// Per-call options of an <see cref="ICrmServiceProxy"/> call.
-    /// </summary>
     public class CrmServiceProxyCallContext
     {
         public int DiagnosticLoggingLevel { get; set; }

@@ -7,9 +7,6 @@ using Renlerio.MSCrm.Core;
 
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// A CRM user, with the roles, teams and settings that were asked for.
-    /// </summary>
     public class CrmWhoAmI
     {
         public static readonly CrmWhoAmI Unspecified = new CrmWhoAmI(Guid.Empty, CrmAccessMode.ReadWrite, Guid.Empty, CrmEntityIdentifier.Null, false, CrmEntityIdentifier.Null, CrmEntityIdentifier.Null, null, null);

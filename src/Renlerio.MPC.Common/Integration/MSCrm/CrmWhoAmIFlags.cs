@@ -2,9 +2,6 @@ using System;
 
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// What a WhoAmI call reads besides the user record.
-    /// </summary>
     [Flags]
     public enum CrmWhoAmIFlags
     {

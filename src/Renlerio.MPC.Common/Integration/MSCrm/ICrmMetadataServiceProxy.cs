@@ -4,9 +4,6 @@ using Renlerio.MSCrm.Core.Types;
 
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// Reads CRM metadata: entities, attributes, option sets and relationships.
-    /// </summary>
     public interface ICrmMetadataServiceProxy : ICrmProxyBase, IDisposable
     {
         object Execute(object request);

@@ -2,9 +2,6 @@ using System;
 
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// What every CRM proxy tells about its connection.
-    /// </summary>
     public interface ICrmProxyBase
     {
         MSCrmVersion CrmVersion { get; }

@@ -7,9 +7,6 @@ using Renlerio.MSCrm.Core;
 
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// The CRM organization service as the product uses it.
-    /// </summary>
     public interface ICrmServiceProxy
     {
         #region Identity

@@ -4,9 +4,6 @@ using Renlerio.MPC.Common.Integration.Query;
 
 namespace Renlerio.MPC.Common.Integration.MSCrm
 {
-    /// <summary>
-    /// Higher-level CRM calls built on an <see cref="ICrmServiceProxy"/>.
-    /// </summary>
     public interface ICrmServiceProxyHelper
     {
         LicenseInfo GetLicense();

@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace Renlerio.MPC.Common.Integration.Query
 {
-    /// <summary>
-    /// A condition on an attribute ("attribute" or "alias.attribute").
-    /// </summary>
     public class Condition
     {
         public string AttributeName { get; set; }

@@ -4,9 +4,6 @@ using Microsoft.Xrm.Sdk.Query;
 
 namespace Renlerio.MPC.Common.Integration.Query
 {
-    /// <summary>
-    /// Conditions and nested filters joined by a logical operator.
-    /// </summary>
     public class Filter
     {
         public LogicalOperator FilterOperator { get; set; }

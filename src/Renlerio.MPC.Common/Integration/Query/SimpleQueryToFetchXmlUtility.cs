@@ -3,14 +3,8 @@ using System.Globalization;
 
 namespace Renlerio.MPC.Common.Integration.Query
 {
-    /// <summary>
-    /// Helpers to turn simple query conditions into FetchXML conditions.
-    /// </summary>
     public static class SimpleQueryToFetchXmlUtility
     {
-        /// <summary>
-        /// Whether the operator compares dates by day.
-        /// </summary>
         public static bool IsDateOnlyOperator(ConditionOperator op)
         {
             switch (op)
@@ -29,9 +23,6 @@ namespace Renlerio.MPC.Common.Integration.Query
             }
         }
 
-        /// <summary>
-        /// A condition value as FetchXML writes it: dates as yyyy-MM-dd, other values invariantly.
-        /// </summary>
         public static string PrepConditionValue(object value, BaseValueType baseValueType)
         {
             if (value == null) return null;

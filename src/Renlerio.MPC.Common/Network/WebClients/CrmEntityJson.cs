@@ -5,9 +5,6 @@ using Renlerio.MSCrm.Core;
 
 namespace Renlerio.MPC.Common.Network.WebClients
 {
-    /// <summary>
-    /// Writes a <see cref="CrmEntity"/> as a Web API JSON object.
-    /// </summary>
     internal static class CrmEntityJson
     {
         public static string Serialize(CrmEntity entity)

@@ -4,9 +4,6 @@ using System.Threading.Tasks;
 
 namespace Renlerio.MPC.Common.Network.WebClients
 {
-    /// <summary>
-    /// An execution plan without a result.
-    /// </summary>
     public abstract class ExecutionPlan : ExecutionPlanBase
     {
         private readonly TaskCompletionSource<bool> _completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -4,9 +4,6 @@ using System.Threading.Tasks;
 
 namespace Renlerio.MPC.Common.Network.WebClients
 {
-    /// <summary>
-    /// An execution plan whose completion carries a result.
-    /// </summary>
     public abstract class ExecutionPlan<TResult> : ExecutionPlanBase
     {
         protected ExecutionPlan(HttpMethod method, FluentUri uri, object content)

@@ -11,9 +11,6 @@ using Renlerio.MSCrm.Core;
 
 namespace Renlerio.MPC.Common.Network.WebClients
 {
-    /// <summary>
-    /// Sends execution plans to the Web API through the options' policy and completes or fails each plan.
-    /// </summary>
     public class WebApiClient
     {
         private const string ExecutionPlanKey = "@@ExecutionPlan";
@@ -25,30 +22,18 @@ namespace Renlerio.MPC.Common.Network.WebClients
 
         public WebApiClient(WebApiClientOptions options, IAuthenticationStrategy strategy)
         {
-            _options = options ?? throw new ArgumentNullException(nameof(options));
-            _strategy = strategy ?? throw new ArgumentNullException(nameof(strategy));
+            _options = options;
+            _strategy = strategy;
             _httpClient = new HttpClient(strategy.GetHttpClientHandler() ?? new HttpClientHandler());
             _throttle = options.ConcurrencyLimit > 0 ? new SemaphoreSlim(options.ConcurrencyLimit) : null;
         }
 
-        /// <summary>
-        /// The authentication strategy, when it is a <typeparamref name="T"/>; otherwise null.
-        /// </summary>
         public T GetStrategy<T>() where T : class
         {
             return _strategy as T;
         }
 
-        /// <summary>
-        /// Sends <paramref name="plan"/>; the outcome is reported through the plan's Completion.
-        /// </summary>
-        public Task Execute(ExecutionPlanBase plan, CancellationToken cancellationToken)
-        {
-            if (plan == null) throw new ArgumentNullException(nameof(plan));
-            return executeAsync(plan, cancellationToken);
-        }
-
-        private async Task executeAsync(ExecutionPlanBase plan, CancellationToken cancellationToken)
+        public async Task Execute(ExecutionPlanBase plan, CancellationToken cancellationToken)
         {
             try
             {

@@ -5,9 +5,6 @@ using Renlerio.MPC.Common.Integration.MSCrm.Configuration;
 
 namespace Renlerio.MPC.Common.Network.WebClients
 {
-    /// <summary>
-    /// Resiliency and consistency settings of the CRM clients.
-    /// </summary>
     public class WebApiClientSettings
     {
         public ConsistencyModel ConsistencyModel { get; set; }
@@ -26,9 +23,6 @@ namespace Renlerio.MPC.Common.Network.WebClients
         public int ServiceDownThroughput { get; set; } = 10;
         public TimeSpan ServiceDownDuration { get; set; } = TimeSpan.FromSeconds(15);
 
-        /// <summary>
-        /// The Azure AD application id of the Renlerio integration.
-        /// </summary>
         public string ClientId { get; set; } = "renlerio-crm-integration";
     }
 }

@@ -1,8 +1,5 @@
 namespace Renlerio.MPC.Common.Integration.MSCrm.Configuration
 {
-    /// <summary>
-    /// The product generation the integration runs for.
-    /// </summary>
     public enum IntegratorMode
     {
         V60,

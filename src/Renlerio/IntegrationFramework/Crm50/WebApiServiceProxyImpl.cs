@@ -356,9 +356,10 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 
 		async Task<Guid> ICrmServiceProxy.SaveNativeAsync(object entity, CrmServiceProxyCallContext callContext, CancellationToken cancellationToken) {
 			Entity nativeEntity = (Entity)entity;
-			CrmEntity crmEntity = CrmEntity.CreateReadOnly(new CrmName(nativeEntity.LogicalName), nativeEntity.Id, nativeEntity.Attributes.Select(kvp => kvp.FromProp(nativeEntity.FormattedValues))).MakeWritable(x => x.GetTargetPropType());
+			CrmEntity toWritableCrmEntity(Entity e) => CrmEntity.CreateReadOnly(new CrmName(e.LogicalName), e.Id, e.Attributes.Select(kvp => kvp.FromProp(e.FormattedValues))).MakeWritable(x => x.GetTargetPropType());
+			CrmEntity crmEntity = toWritableCrmEntity(nativeEntity);
 			foreach (var related in nativeEntity.RelatedEntities)
-				crmEntity.RelatedEntites.Add(new CrmRelatedEntitySet(new CrmName(related.Value.EntityName), related.Key.SchemaName, related.Value.Entities.Select(e => CrmEntity.CreateReadOnly(new CrmName(e.LogicalName), e.Id, e.Attributes.Select(kvp => kvp.FromProp(e.FormattedValues))).MakeWritable(x => x.GetTargetPropType()))));
+				crmEntity.RelatedEntites.Add(new CrmRelatedEntitySet(new CrmName(related.Value.EntityName), related.Key.SchemaName, related.Value.Entities.Select(toWritableCrmEntity)));
 
 			try {
 				if (callContext is object && callContext.DiagnosticLoggingLevel > 0)

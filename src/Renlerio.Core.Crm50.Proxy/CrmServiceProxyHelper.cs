@@ -367,7 +367,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
                             break;
 
                         case "adelaide (commonwealth games 2006)":
-                            result = getTimeZone("AUS Central  Standard Time");
+                            result = getTimeZone("AUS Central Standard Time");
                             break;
                     }
                 }
@@ -417,7 +417,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
                         string linkEntityAlias = orderNameParts[0];
                         string attributeName = orderNameParts[1];
 
-                        var linkEntity = expression.LinkEntities.FirstOrDefault(e => e.EntityAlias == linkEntityAlias);
+                        var linkEntity = findLinkEntity(expression.LinkEntities, linkEntityAlias);
                         if (linkEntity == null) 
                             continue;
 
@@ -469,8 +469,11 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             {
                 foreach (var subFilter in filter.Filters)
                 {
-                    buildFilter(subFilter, expression, newFilter);
+                    var subExpression = new FilterExpression(subFilter.FilterOperator);
+                    newFilter.AddFilter(subExpression);
+                    buildFilter(subFilter, expression, subExpression);
                 }
+                expression.Criteria = newFilter;
             }
         }
 
@@ -506,8 +509,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 
         private static void addDateExpression(FilterExpression filter, string attribute, argument.ConditionOperator expOperator, object[] values)
         {
-            DateTime? value1 = values.Length < 1 ? (DateTime?)null : values[0] as DateTime?;
-            DateTime? value2 = values.Length < 2 ? (DateTime?)null : values[1] as DateTime?;
+            DateTime? value1 = values.Length < 1 ? (DateTime?)null : (values[0] as DateTime?)?.Date;
+            DateTime? value2 = values.Length < 2 ? (DateTime?)null : (values[1] as DateTime?)?.Date;
 
             if (value1 == null)
                 return;

@@ -1,6 +1,6 @@
 namespace Renlerio.MSCrm.Core
 {
-    // The Crm* kinds are values read from CRM; the Xrm* kinds are values ready to be written back (ExtensionMethods.ToProp).
+    // The Crm* kinds are values read from CRM; the Xrm* kinds are values ready to be written back (ExtensionMethods.ToProp); a null read from CRM is XrmNone.
     public enum CrmPropType
     {
         String,

@@ -29,6 +29,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
                 Id = deviceCreds.UserName.UserName,
                 Password = deviceCreds.UserName.Password
             };
+            new FileInfo(getDeviceInfoFileName()).Directory.Create();
             using (var stream = File.Create(getDeviceInfoFileName()))
             {
                 Serializer.ToXml(crmDeviceInfo, stream, false);

@@ -75,6 +75,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             string attrName = kvp.Key;
             object value = kvp.Value;
             if (value is AliasedValue) value = ((AliasedValue)value).Value;
+            if (value == null) return CrmProperty.FromSource(attrName, null, CrmPropType.XrmNone, null);
             Type actualDataType = value.GetType();
 
             if (value is string) return CrmProperty.FromSource(attrName, (string)value, CrmPropType.String, actualDataType);
@@ -150,7 +151,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
                 case CrmPropType.XrmMultiSelect:
                     var multiSelect = prop.Value as CrmMultiSelect;
                     List<OptionSetValue> values = multiSelect != null ? multiSelect.Values.Select(value => new OptionSetValue(value)).ToList() : null;
-                    return new OptionSetValueCollection(values);
+                    return values != null ? new OptionSetValueCollection(values) : null;
 
                 case CrmPropType.XrmLookup:
                 case CrmPropType.XrmCustomer:
@@ -182,6 +183,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
         public static CrmPropType GetTargetPropType(this CrmProperty prop)
         {
             var actualType = prop.ActualDataType;
+            if (prop.DataType == CrmPropType.XrmNone) return CrmPropType.XrmNone;
 
             if (actualType == typeof(string)) return CrmPropType.XrmString;
             if (actualType == typeof(bool)) return CrmPropType.XrmBoolean;

@@ -361,7 +361,7 @@ namespace CrmStandIn
 
 		internal static FaultException<OrganizationServiceFault> fault(int errorCode, string message)
 		{
-			return new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { ErrorCode = errorCode, Message = message, Timestamp = DateTime.UtcNow, InnerFault = new OrganizationServiceFault { ErrorCode = errorCode, Message = message } }, new FaultReason(message));
+			return new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { ErrorCode = errorCode, Message = message, Timestamp = DateTime.UtcNow }, new FaultReason(message));
 		}
 
 		internal static FaultException<OrganizationServiceFault> missing(string logicalName, Guid id)

@@ -27,7 +27,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
                 CrmProperty.FromSource("numberofemployees", 42, CrmPropType.XrmInteger, typeof(int)),
                 CrmProperty.FromSource("revenue", 12.5m, CrmPropType.XrmMoney, typeof(Money)),
                 CrmProperty.FromSource("industrycode", new CrmNamedValue(3, "Retail"), CrmPropType.XrmOptionSet, typeof(OptionSetValue)),
-                CrmProperty.FromSource("ownerid", new CrmEntityIdentifier(CrmName.systemuser, ownerId), CrmPropType.XrmOwner, typeof(EntityReference))
+                CrmProperty.FromSource("ownerid", new CrmEntityIdentifier(CrmName.systemuser, ownerId), CrmPropType.XrmOwner, typeof(EntityReference)),
+                CrmProperty.FromSource("categories", null, CrmPropType.XrmMultiSelect, typeof(OptionSetValueCollection))
             });
 
             var first = source.ToEntity();
@@ -43,6 +44,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
             Assert.Equal(3, ((OptionSetValue)second["industrycode"]).Value);
             Assert.Equal(ownerId, ((EntityReference)second["ownerid"]).Id);
             Assert.Equal("systemuser", ((EntityReference)second["ownerid"]).LogicalName);
+            Assert.Null(second["categories"]);
         }
 
         [Fact]
@@ -71,6 +73,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
             entity["r"] = new EntityReference("contact", key) { Name = "Ann" };
             entity["a"] = new AliasedValue("contact", "fullname", "Ann Smith");
             entity["mp"] = managed;
+            entity["n"] = null;
+            entity["an"] = new AliasedValue("contact", "fax", null);
             entity.FormattedValues["o"] = "Seven";
             entity.FormattedValues["statecode"] = "Active";
             entity.FormattedValues["statuscode"] = "Open";
@@ -100,6 +104,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
             Assert.Equal("Ann Smith", back["a"]);
             Assert.True(((BooleanManagedProperty)back["mp"]).Value);
             Assert.Equal("iscustomizable", ((BooleanManagedProperty)back["mp"]).ManagedPropertyLogicalName);
+            Assert.Null(back["n"]);
+            Assert.Null(back["an"]);
         }
 
         [Fact]

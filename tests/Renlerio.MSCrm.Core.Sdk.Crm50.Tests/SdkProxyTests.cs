@@ -44,6 +44,9 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
             ICrmServiceProxy lookedUp = new CrmServiceProxyImpl(_standIn.NewIdentifier(), null, new LookupUserMode());
             Assert.Equal(userId, explicitUser.UserId);
             Assert.Equal(_standIn.Organization.UserId, lookedUp.UserId);
+
+            ((IDisposable)lookedUp).Dispose();
+            Assert.ThrowsAny<ObjectDisposedException>(() => lookedUp.Retrieve(_account, Guid.NewGuid(), null));
         }
 
         [Fact]
@@ -79,7 +82,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
                 var failing = newAccount("Rolled back");
                 var missingContact = Guid.NewGuid();
                 failing.SetLookup("primarycontactid", new CrmEntityIdentifier(new CrmName("contact"), missingContact));
-                var error = Assert.Throws<CrmException>(() => _proxy.Save(failing));
+                var saving = _proxy.SaveAsync(failing, CancellationToken.None);
+                var error = Assert.IsType<CrmException>(Assert.Throws<AggregateException>(() => saving.Wait(TimeSpan.FromSeconds(30))).InnerException);
                 Assert.Contains("contact With Id = " + missingContact, error.Message);
                 Assert.True(failing.IsNew);
                 Assert.Equal(count, _standIn.Organization.All("account").Count);
@@ -89,7 +93,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
                 Assert.Equal(contactId, ((EntityReference)_standIn.Organization.Get("account", _proxy.Save(failing))["primarycontactid"]).Id);
 
                 var native = new Entity("account") { ["primarycontactid"] = new EntityReference("contact", missingContact) };
-                Assert.Throws<CrmException>(() => _proxy.SaveNative(native));
+                var savingNative = _proxy.SaveNativeAsync(native, CancellationToken.None);
+                Assert.IsType<CrmException>(Assert.Throws<AggregateException>(() => savingNative.Wait(TimeSpan.FromSeconds(30))).InnerException);
                 Assert.Equal(Guid.Empty, native.Id);
             }
             finally

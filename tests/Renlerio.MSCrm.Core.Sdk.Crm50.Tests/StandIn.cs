@@ -14,8 +14,9 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
     {
         public StandIn()
         {
-            // Short retries, and a circuit breaker that the retry tests don't open; read when the proxy types load.
+            // Short retries, one SDK call at a time, and a circuit breaker that the retry tests don't open; read when the proxy types load.
             MSCrmSettings.SdkSettings.RetryLimit = 1;
+            MSCrmSettings.SdkSettings.ConcurrencyLimit = 1;
             MSCrmSettings.SdkSettings.RetryDelayScale = 1;
             MSCrmSettings.ApiSettings.RetryLimit = 2;
             MSCrmSettings.ApiSettings.RetryDelayScale = 1;

@@ -112,7 +112,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
         [Fact]
         public async Task SaveNativeAsyncWritesTheNewIdBack()
         {
-            var entity = new Entity("account") { ["name"] = "Native Web API", ["revenue"] = new Money(10m), ["industrycode"] = new OptionSetValue(3) };
+            var entity = new Entity("account") { ["name"] = "Native Web API", ["revenue"] = new Money(10m), ["industrycode"] = new OptionSetValue(3), ["fax"] = null };
             var contact = new Entity("contact") { ["lastname"] = "Native related" };
             entity.RelatedEntities[new Relationship("contact_customer_accounts")] = new EntityCollection(new List<Entity> { contact }) { EntityName = "contact" };
             var id = await _proxy.SaveNativeAsync(entity, CancellationToken.None);

@@ -78,7 +78,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 		}
 
 		private static readonly Random _random = new Random();
-		private static int Jitter => _random.Next(250, 1000);
+		private static int Jitter { get { lock (_random) return _random.Next(250, 1000); } }
 
 		private static readonly Policy<object> _sdkPolicy = CreateSdkPolicy();
 		private static Policy<object> CreateSdkPolicy()
@@ -88,13 +88,13 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 				.WaitAndRetry(
 					MSCrmSettings.SdkSettings.RetryLimit,
 					retryAttempt => TimeSpan.FromMilliseconds(Jitter + Math.Pow(retryAttempt, 2) * MSCrmSettings.SdkSettings.RetryDelayScale),
-					(result, timeSpan, retryCount, context) => Log.WriteWarning($"Retry {retryCount} ({timeSpan.Milliseconds}ms) implemented by policy due to attempt failure."));
+					(result, timeSpan, retryCount, context) => Log.WriteWarning($"Retry {retryCount} ({(long)timeSpan.TotalMilliseconds}ms) implemented by policy due to attempt failure."));
 
 			Policy<object> bulkhead;
 			if (MSCrmSettings.SdkSettings.ConcurrencyLimit <= 0) bulkhead = circuit;
 			else bulkhead = 
 				Policy.Handle<Polly.Bulkhead.BulkheadRejectedException>()
-					.WaitAndRetryForever(retryAttempt => TimeSpan.FromMilliseconds(Jitter + Math.Pow(retryAttempt % 5, 2) * MSCrmSettings.ApiSettings.ConcurrencyLimit))
+					.WaitAndRetryForever(retryAttempt => TimeSpan.FromMilliseconds(Jitter + Math.Pow(retryAttempt % 5, 2) * MSCrmSettings.SdkSettings.ConcurrencyLimit))
 					.Wrap(Policy.Bulkhead(MSCrmSettings.SdkSettings.ConcurrencyLimit))
 					.Wrap(circuit);
 			return bulkhead;
@@ -102,6 +102,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 
 		public void Dispose()
 		{
+			_orgSvcProxy?.Dispose();
+			_orgWebProxy?.Close();
 		}
 
 		#region ICrmProxyBase Members
@@ -302,7 +304,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 						}
 						catch when (isNew && tempId != Guid.Empty)
 						{ //roll back the save if there's an error on update
-							((ICrmServiceProxy)this).Delete(entity.GetIdentifier());
+							invokeAction(() => _svc.Delete(entity.Name, entity.Id), entity.Name);
 							entity.UpdateId(Guid.Empty);
 							throw;
 						}
@@ -387,7 +389,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 						}
 						catch when (isNew && tempId != Guid.Empty)
 						{ //roll back the save if there's an error on update
-							((ICrmServiceProxy)this).Delete(original.ToCrmEntityIdentifier());
+							invokeAction(() => _svc.Delete(original.LogicalName, original.Id), new CrmName(original.LogicalName));
 							original.Id = Guid.Empty;
 							throw;
 						}
@@ -908,7 +910,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 		
 		private static string getFaultStack(FaultException<OrganizationServiceFault> er)
 		{
-			var fault = er.Detail.InnerFault;
+			var fault = er.Detail;
 			return getFaultStack(fault);
 		}
 

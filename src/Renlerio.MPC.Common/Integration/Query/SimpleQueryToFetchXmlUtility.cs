@@ -27,7 +27,7 @@ namespace Renlerio.MPC.Common.Integration.Query
         {
             if (value == null) return null;
             if (baseValueType == BaseValueType.Datetime)
-                return Convert.ToDateTime(value, CultureInfo.InvariantCulture).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                return Convert.ToDateTime(value, CultureInfo.InvariantCulture).ToString("s", CultureInfo.InvariantCulture);
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
     }

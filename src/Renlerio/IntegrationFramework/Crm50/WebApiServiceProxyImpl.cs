@@ -68,7 +68,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 
 		#endregion
 
-		private static int Jitter => _random.Next(250, 1000);
+		private static int Jitter { get { lock (_random) return _random.Next(250, 1000); } }
 
 		private static async Task<Guid> invokeActionAsync(Func<Task<Guid>> fn, CrmName targetEntityName, [System.Runtime.CompilerServices.CallerMemberName] string callingMethodName = "") {
 			if (ExpSettings.Diagnostics.Level >= 2) {
@@ -324,7 +324,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 								ImpersonatedUser = _userId
 							};
 							DeleteExecutionPlan deletePlan = new DeleteExecutionPlan(deleteOptions);
-							deleteAsync(deletePlan, entity.Name, CancellationToken.None);
+							await deleteAsync(deletePlan, entity.Name, CancellationToken.None);
 							entity.UpdateId(Guid.Empty);
 							throw;
 						}
@@ -414,7 +414,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 								ImpersonatedUser = _userId
 							};
 							DeleteExecutionPlan deletePlan = new DeleteExecutionPlan(deleteOptions);
-							deleteAsync(deletePlan, crmEntity.Name, CancellationToken.None);
+							await deleteAsync(deletePlan, crmEntity.Name, CancellationToken.None);
 							crmEntity.UpdateId(Guid.Empty);
 							nativeEntity.Id = Guid.Empty;
 							throw;

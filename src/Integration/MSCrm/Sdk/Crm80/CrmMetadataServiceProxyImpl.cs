@@ -65,6 +65,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             catch (Exception ex)
             {
                 CrmLog.LogException(ex, "Unable to execute the metadata service request in MSCRM", request.GetType().FullName);
+                throw;
             }
             return result;
         }

@@ -98,10 +98,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
                 failing.SetLookup("primarycontactid", new CrmEntityIdentifier(new CrmName("contact"), Guid.NewGuid()));
                 Assert.StartsWith("404", await failure(() => _proxy.SaveAsync(failing, CancellationToken.None)));
                 Assert.True(failing.IsNew);
-                Func<bool> kept = () => _standIn.Organization.All("account").Any(a => a.GetAttributeValue<string>("name") == "Strong failing");
-                for (var i = 0; i < 50 && kept(); i++)
-                    await Task.Delay(100);
-                Assert.False(kept());
+                Assert.DoesNotContain(_standIn.Organization.All("account"), a => a.GetAttributeValue<string>("name") == "Strong failing");
             }
             finally
             {

@@ -31,12 +31,12 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
                 }
                 else
                 {
-                    output.Parameters = getRequestParamters(src);
+                    output.Parameters = getRequestParameters(src);
                 }
             }
             return output;
         }
-        private static Microsoft.Xrm.Sdk.ParameterCollection getRequestParamters(CrmRequest src) {
+        private static Microsoft.Xrm.Sdk.ParameterCollection getRequestParameters(CrmRequest src) {
             Microsoft.Xrm.Sdk.ParameterCollection output = new Microsoft.Xrm.Sdk.ParameterCollection();
             foreach (KeyValuePair<string, object> kvp in src.EnumProperties())
             {
@@ -140,11 +140,10 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             if(src !=null)
             {
                 output = new CrmResponse(src.ResponseName);
-                Microsoft.Xrm.Sdk.Messages.ExecuteTransactionResponse outputResponse = src;
                 List<CrmExecuteTransactionResponseItem> crmResponseList = new List<CrmExecuteTransactionResponseItem>();
-                for (int i = 0; i < outputResponse.Responses.Count; i++)
+                for (int i = 0; i < src.Responses.Count; i++)
                 {
-                    Microsoft.Xrm.Sdk.OrganizationResponse childResponse = outputResponse.Responses[i];
+                    Microsoft.Xrm.Sdk.OrganizationResponse childResponse = src.Responses[i];
                     crmResponseList.Add(new CrmExecuteTransactionResponseItem(i, childResponse?.ToCrmResponse()));
                     
                 }

@@ -72,7 +72,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 
         CrmEntityMetadata ICrmMetadataServiceProxy.GetEntityMetadata(CrmName name, CrmMetadataItems metadataItems)
         {
-            var req = new RetrieveEntityRequest {LogicalName = (string) name, RetrieveAsIfPublished = true, EntityFilters = metadataItems};
+            var req = new RetrieveEntityRequest {LogicalName = name, RetrieveAsIfPublished = true, EntityFilters = metadataItems};
             var resp = (RetrieveEntityResponse) _svc.Execute(req);
             var entityMetadata = resp.EntityMetadata;
             return new CrmEntityMetadata
@@ -115,7 +115,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 
         CrmOptionSetMetadata ICrmMetadataServiceProxy.GetOptionSetMetadata(CrmName entityName, string attributeName)
         {
-            var req = new RetrieveAttributeRequest {EntityLogicalName = (string) entityName, LogicalName = attributeName};
+            var req = new RetrieveAttributeRequest {EntityLogicalName = entityName, LogicalName = attributeName};
             var resp = (RetrieveAttributeResponse) _svc.Execute(req);
             var attrMetadata = resp.AttributeMetadata;
             var enumAttr = attrMetadata as EnumAttributeMetadata;
@@ -185,7 +185,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 
         private static CrmManyToManyRelationshipMetadata getManyToManyRelationship(ManyToManyRelationshipMetadata r)
         {
-            var output = new CrmManyToManyRelationshipMetadata
+            return new CrmManyToManyRelationshipMetadata
                        {
                            MetadataId = r.MetadataId ?? Guid.Empty,
                            IsCustomizable = r.IsCustomizable.Value,
@@ -201,12 +201,11 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 
                            IntersectEntityName = new CrmName(r.IntersectEntityName)
                        };
-            return output;
         }
 
         private static CrmOneToManyRelationshipMetadata getOneToManyRelationship(OneToManyRelationshipMetadata r)
         {
-            var output = new CrmOneToManyRelationshipMetadata
+            return new CrmOneToManyRelationshipMetadata
                        {
                            MetadataId = r.MetadataId ?? Guid.Empty,
                            IsCustomizable = r.IsCustomizable.Value,
@@ -230,13 +229,11 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
                                                           Unshare = r.CascadeConfiguration.Unshare ?? CascadeType.NoCascade
                                                       }
                        };
-            return output;
         }
 
         private static int? getMaxLength(AttributeMetadata attributeMetadata)
         {
-            var str = attributeMetadata as StringAttributeMetadata;
-            return str?.MaxLength;
+            return (attributeMetadata as StringAttributeMetadata)?.MaxLength;
         }
 
         private static string getLabelValue(Label label)

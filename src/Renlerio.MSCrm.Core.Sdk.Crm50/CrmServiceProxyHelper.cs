@@ -15,7 +15,7 @@ using Renlerio.MSCrm.Core;
 using Renlerio.MSCrm.Core.Sdk.Crm50.Properties;
 using Renlerio.MPC.Common.Integration.MSCrm;
 using Renlerio.MPC.Common.Integration.Query;
-using argument = Renlerio.MPC.Common.Integration.Query;
+using IntegrationQuery = Renlerio.MPC.Common.Integration.Query;
 
 namespace Renlerio.MSCrm.Core.Sdk.Crm50
 {
@@ -135,10 +135,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 
             // Take first key out of the keys because the sum keys always comes first i.e. name like ss_count or sum_revenue
             string key = attributeKeys.First();
-            // Save it in the Id
-            int Id = (int)((AliasedValue)recordResult[key]).Value;
 
-            return Id;
+            return (int)((AliasedValue)recordResult[key]).Value;
         }
 
         public override object BuildNativeQueryExpressionFromSimpleQuery(SimpleQuery query)
@@ -246,11 +244,11 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
         private System.TimeZoneInfo getTimeZoneFromCrmTimeZoneCode(int timeZoneCode)
         {
             // Create criteria and columnset for query expression.
-            QueryByAttribute attribute = new QueryByAttribute("timezonedefinition") { ColumnSet = new ColumnSet(true) };
-            attribute.AddAttributeValue("timezonecode", timeZoneCode);
+            QueryByAttribute query = new QueryByAttribute("timezonedefinition") { ColumnSet = new ColumnSet(true) };
+            query.AddAttributeValue("timezonecode", timeZoneCode);
 
             // Return query result.
-            var queryResult = (EntityCollection)this.Proxy.QueryNative(attribute);
+            var queryResult = (EntityCollection)this.Proxy.QueryNative(query);
 
             var timeZone = queryResult[0].ToCrmEntity();
             string standardName = timeZone.GetString("standardname", null);
@@ -495,7 +493,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             return null;
         }
 
-        private static void addCondition(FilterExpression filter, string attribute, Renlerio.MPC.Common.Integration.Query.ConditionOperator expOperator, object[] values, argument.BaseValueType baseValueType)
+        private static void addCondition(FilterExpression filter, string attribute, Renlerio.MPC.Common.Integration.Query.ConditionOperator expOperator, object[] values, IntegrationQuery.BaseValueType baseValueType)
         {
             if (isDateOnlyOperator(expOperator))
             {
@@ -507,7 +505,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             }
         }
 
-        private static void addDateExpression(FilterExpression filter, string attribute, argument.ConditionOperator expOperator, object[] values)
+        private static void addDateExpression(FilterExpression filter, string attribute, IntegrationQuery.ConditionOperator expOperator, object[] values)
         {
             DateTime? value1 = values.Length < 1 ? (DateTime?)null : (values[0] as DateTime?)?.Date;
             DateTime? value2 = values.Length < 2 ? (DateTime?)null : (values[1] as DateTime?)?.Date;
@@ -517,45 +515,45 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 
             switch (expOperator)
             {
-                case argument.ConditionOperator.After:
+                case IntegrationQuery.ConditionOperator.After:
                     {
                         DateTime date = value1.Value.AddDays(1);
 
-                        string value = prepConditionValue(date, argument.BaseValueType.Datetime);
-                        filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(argument.ConditionOperator.GreaterEqual), value));
+                        string value = prepConditionValue(date, IntegrationQuery.BaseValueType.Datetime);
+                        filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(IntegrationQuery.ConditionOperator.GreaterEqual), value));
                     }
                     break;
-                case argument.ConditionOperator.Before:
+                case IntegrationQuery.ConditionOperator.Before:
                     {
-                        string value = prepConditionValue(value1.Value, argument.BaseValueType.Datetime);
-                        filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(argument.ConditionOperator.LessThan), value));
+                        string value = prepConditionValue(value1.Value, IntegrationQuery.BaseValueType.Datetime);
+                        filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(IntegrationQuery.ConditionOperator.LessThan), value));
                     }
                     break;
-                case argument.ConditionOperator.OnOrAfter:
+                case IntegrationQuery.ConditionOperator.OnOrAfter:
                     {
-                        string value = prepConditionValue(value1.Value, argument.BaseValueType.Datetime);
-                        filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(argument.ConditionOperator.GreaterEqual), value));
+                        string value = prepConditionValue(value1.Value, IntegrationQuery.BaseValueType.Datetime);
+                        filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(IntegrationQuery.ConditionOperator.GreaterEqual), value));
                     }
                     break;
-                case argument.ConditionOperator.OnOrBefore:
+                case IntegrationQuery.ConditionOperator.OnOrBefore:
                     {
                         DateTime date = value1.Value.AddDays(1);
-                        string value = prepConditionValue(date, argument.BaseValueType.Datetime);
-                        filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(argument.ConditionOperator.LessThan), value));
+                        string value = prepConditionValue(date, IntegrationQuery.BaseValueType.Datetime);
+                        filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(IntegrationQuery.ConditionOperator.LessThan), value));
                     }
                     break;
-                case argument.ConditionOperator.DateBetween:
+                case IntegrationQuery.ConditionOperator.DateBetween:
                     if (value2 == null) break;
                     addDateBetweenFilter(filter, attribute, value1.Value, value2.Value);
                     break;
-                case argument.ConditionOperator.DateNotBetween:
+                case IntegrationQuery.ConditionOperator.DateNotBetween:
                     if (value2 == null) break;
                     addDateNotBetweenFilter(filter, attribute, value1.Value, value2.Value);
                     break;
-                case argument.ConditionOperator.NotOn:
+                case IntegrationQuery.ConditionOperator.NotOn:
                     addDateNotBetweenFilter(filter, attribute, value1.Value, value1.Value);
                     break;
-                case argument.ConditionOperator.On:
+                case IntegrationQuery.ConditionOperator.On:
                     addDateBetweenFilter(filter, attribute, value1.Value, value1.Value);
                     break;
             }
@@ -565,12 +563,12 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
         {
             FilterExpression dateFilter = new FilterExpression(LogicalOperator.Or);
 
-            string value1 = prepConditionValue(date1, argument.BaseValueType.Datetime);
-            dateFilter.AddCondition(attribute, getFetchOperator(argument.ConditionOperator.LessThan), value1);
+            string value1 = prepConditionValue(date1, IntegrationQuery.BaseValueType.Datetime);
+            dateFilter.AddCondition(attribute, getFetchOperator(IntegrationQuery.ConditionOperator.LessThan), value1);
 
             DateTime date = date2.AddDays(1);
-            string value2 = prepConditionValue(date, argument.BaseValueType.Datetime);
-            dateFilter.AddCondition(attribute, getFetchOperator(argument.ConditionOperator.GreaterEqual), value2);
+            string value2 = prepConditionValue(date, IntegrationQuery.BaseValueType.Datetime);
+            dateFilter.AddCondition(attribute, getFetchOperator(IntegrationQuery.ConditionOperator.GreaterEqual), value2);
 
             filter.AddFilter(dateFilter);
         }
@@ -579,51 +577,51 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
         {
             FilterExpression dateFilter = new FilterExpression(LogicalOperator.And);
 
-            string value1 = prepConditionValue(date1, argument.BaseValueType.Datetime);
-            dateFilter.AddCondition(new ConditionExpression(attribute, getFetchOperator(argument.ConditionOperator.GreaterEqual), value1));
+            string value1 = prepConditionValue(date1, IntegrationQuery.BaseValueType.Datetime);
+            dateFilter.AddCondition(new ConditionExpression(attribute, getFetchOperator(IntegrationQuery.ConditionOperator.GreaterEqual), value1));
 
             DateTime date = date2.AddDays(1);
             string value2 = 
-                prepConditionValue(date, argument.BaseValueType.Datetime);
-            dateFilter.AddCondition(new ConditionExpression(attribute, getFetchOperator(argument.ConditionOperator.LessThan), value2));
+                prepConditionValue(date, IntegrationQuery.BaseValueType.Datetime);
+            dateFilter.AddCondition(new ConditionExpression(attribute, getFetchOperator(IntegrationQuery.ConditionOperator.LessThan), value2));
 
             filter.AddFilter(dateFilter);
         }
-        private static void addExpression(FilterExpression filter, string attribute, argument.ConditionOperator expOperator, object[] values, argument.BaseValueType baseValueType)
+        private static void addExpression(FilterExpression filter, string attribute, IntegrationQuery.ConditionOperator expOperator, object[] values, IntegrationQuery.BaseValueType baseValueType)
         {
             var value1 = (values.Length >= 1) ? prepConditionValue(values[0], baseValueType) : null;
             var value2 = (values.Length >= 2) ? prepConditionValue(values[1], baseValueType) : null;
 
             switch (expOperator)
             {
-                case argument.ConditionOperator.Between:
-                case argument.ConditionOperator.NotBetween:
+                case IntegrationQuery.ConditionOperator.Between:
+                case IntegrationQuery.ConditionOperator.NotBetween:
                     if (!string.IsNullOrEmpty(value1) &&
                         !string.IsNullOrEmpty(value2))
                         filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(expOperator), value1, value2));
                     break;
-                case argument.ConditionOperator.BeginsWith:
+                case IntegrationQuery.ConditionOperator.BeginsWith:
                     if (!string.IsNullOrEmpty(value1))
                         filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(expOperator), value1 + '%'));
                     break;
-                case argument.ConditionOperator.Contains:
-                case argument.ConditionOperator.DoesNotContain:
+                case IntegrationQuery.ConditionOperator.Contains:
+                case IntegrationQuery.ConditionOperator.DoesNotContain:
                     if (!string.IsNullOrEmpty(value1))
                         filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(expOperator), '%' + value1 + '%'));
                     break;
-                case argument.ConditionOperator.Equal:
-                case argument.ConditionOperator.GreaterEqual:
-                case argument.ConditionOperator.GreaterThan:
-                case argument.ConditionOperator.LessEqual:
-                case argument.ConditionOperator.LessThan:
-                case argument.ConditionOperator.Like:
-                case argument.ConditionOperator.NotEqual:
-                case argument.ConditionOperator.NotLike:
+                case IntegrationQuery.ConditionOperator.Equal:
+                case IntegrationQuery.ConditionOperator.GreaterEqual:
+                case IntegrationQuery.ConditionOperator.GreaterThan:
+                case IntegrationQuery.ConditionOperator.LessEqual:
+                case IntegrationQuery.ConditionOperator.LessThan:
+                case IntegrationQuery.ConditionOperator.Like:
+                case IntegrationQuery.ConditionOperator.NotEqual:
+                case IntegrationQuery.ConditionOperator.NotLike:
                     if (!string.IsNullOrEmpty(value1))
                         filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(expOperator), value1));
                     break;
-                case argument.ConditionOperator.NotNull:
-                case argument.ConditionOperator.Null:
+                case IntegrationQuery.ConditionOperator.NotNull:
+                case IntegrationQuery.ConditionOperator.Null:
                     filter.AddCondition(new ConditionExpression(attribute, getFetchOperator(expOperator)));
                     break;
                 default:
@@ -632,47 +630,47 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             }
         }
 
-        private static Microsoft.Xrm.Sdk.Query.ConditionOperator getFetchOperator(argument.ConditionOperator conditionOperator)
+        private static Microsoft.Xrm.Sdk.Query.ConditionOperator getFetchOperator(IntegrationQuery.ConditionOperator conditionOperator)
         {
             switch (conditionOperator)
             {
-                case argument.ConditionOperator.BeginsWith:
-                case argument.ConditionOperator.Contains:
-                case argument.ConditionOperator.Like:
+                case IntegrationQuery.ConditionOperator.BeginsWith:
+                case IntegrationQuery.ConditionOperator.Contains:
+                case IntegrationQuery.ConditionOperator.Like:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.Like;
 
-                case argument.ConditionOperator.DoesNotContain:
-                case argument.ConditionOperator.NotLike:
+                case IntegrationQuery.ConditionOperator.DoesNotContain:
+                case IntegrationQuery.ConditionOperator.NotLike:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.NotLike;
 
-                case argument.ConditionOperator.Equal:
+                case IntegrationQuery.ConditionOperator.Equal:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal;
 
-                case argument.ConditionOperator.Between:
+                case IntegrationQuery.ConditionOperator.Between:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.Between;
 
-                case argument.ConditionOperator.NotBetween:
+                case IntegrationQuery.ConditionOperator.NotBetween:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.NotBetween;
 
-                case argument.ConditionOperator.GreaterEqual:
+                case IntegrationQuery.ConditionOperator.GreaterEqual:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.GreaterEqual;
 
-                case argument.ConditionOperator.GreaterThan:
+                case IntegrationQuery.ConditionOperator.GreaterThan:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.GreaterThan;
 
-                case argument.ConditionOperator.LessEqual:
+                case IntegrationQuery.ConditionOperator.LessEqual:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.LessEqual;
 
-                case argument.ConditionOperator.LessThan:
+                case IntegrationQuery.ConditionOperator.LessThan:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.LessThan;
 
-                case argument.ConditionOperator.NotEqual:
+                case IntegrationQuery.ConditionOperator.NotEqual:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.NotEqual;
 
-                case argument.ConditionOperator.NotNull:
+                case IntegrationQuery.ConditionOperator.NotNull:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.NotNull;
 
-                case argument.ConditionOperator.Null:
+                case IntegrationQuery.ConditionOperator.Null:
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.Null;
 
                 default:
@@ -686,12 +684,12 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             return direction == Order.OrderDirection.Ascending ? OrderType.Ascending : OrderType.Descending;
         }
 
-        private static bool isDateOnlyOperator(argument.ConditionOperator op)
+        private static bool isDateOnlyOperator(IntegrationQuery.ConditionOperator op)
         {
             return SimpleQueryToFetchXmlUtility.IsDateOnlyOperator(op);
         }
 
-        private static string prepConditionValue(object value, argument.BaseValueType baseValueType)
+        private static string prepConditionValue(object value, IntegrationQuery.BaseValueType baseValueType)
         {
             return SimpleQueryToFetchXmlUtility.PrepConditionValue(value, baseValueType);
         }

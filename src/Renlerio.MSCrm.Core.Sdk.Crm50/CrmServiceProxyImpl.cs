@@ -83,7 +83,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 		private static readonly Policy<object> _sdkPolicy = CreateSdkPolicy();
 		private static Policy<object> CreateSdkPolicy()
 		{
-			var circuit = Policy<object>
+			var retry = Policy<object>
 				.Handle<CrmException>()
 				.WaitAndRetry(
 					MSCrmSettings.SdkSettings.RetryLimit,
@@ -91,12 +91,12 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 					(result, timeSpan, retryCount, context) => Log.WriteWarning($"Retry {retryCount} ({(long)timeSpan.TotalMilliseconds}ms) implemented by policy due to attempt failure."));
 
 			Policy<object> bulkhead;
-			if (MSCrmSettings.SdkSettings.ConcurrencyLimit <= 0) bulkhead = circuit;
+			if (MSCrmSettings.SdkSettings.ConcurrencyLimit <= 0) bulkhead = retry;
 			else bulkhead = 
 				Policy.Handle<Polly.Bulkhead.BulkheadRejectedException>()
 					.WaitAndRetryForever(retryAttempt => TimeSpan.FromMilliseconds(Jitter + Math.Pow(retryAttempt % 5, 2) * MSCrmSettings.SdkSettings.ConcurrencyLimit))
 					.Wrap(Policy.Bulkhead(MSCrmSettings.SdkSettings.ConcurrencyLimit))
-					.Wrap(circuit);
+					.Wrap(retry);
 			return bulkhead;
 		}
 
@@ -512,8 +512,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 			{
 				var request = new ExecuteFetchRequest { FetchXml = fetchXml };
 				var response = invokeRequest(req => (ExecuteFetchResponse)_svc.Execute(req), request);
-				var resultString = response.FetchXmlResult;
-				return resultString;
+				return response.FetchXmlResult;
 			}
 			catch (FaultException<OrganizationServiceFault> ex)
 			{
@@ -547,12 +546,9 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 			{
 				var query = getQuery(queryObj);
 				var col = invokeGetMult(() => _svc.RetrieveMultiple(query));
-				CrmEntityPage crmEntityPage = 
-					new CrmEntityPage(col.Entities
+				return new CrmEntityPage(col.Entities
 					.Select(e => e.ToCrmEntity()).ToArray(),
 					col.MoreRecords, col.PagingCookie, col.TotalRecordCount);
-
-				return crmEntityPage;
 			}
 			catch (FaultException<OrganizationServiceFault> ex)
 			{
@@ -575,8 +571,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 		{
 			try
 			{
-				var col = invokeGetMult(() => _svc.RetrieveMultiple((QueryBase)queryExpression));
-				return col;
+				return invokeGetMult(() => _svc.RetrieveMultiple((QueryBase)queryExpression));
 			}
 			catch (FaultException<OrganizationServiceFault> ex)
 			{
@@ -614,9 +609,9 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 				}
 				else if (request is OrganizationRequest) //document native OrganizationRequest new id setter
 				{
-					var req0 = (OrganizationRequest)request;
-					if (req0.RequestName != "Create") return result;
-					var entity = (Entity)req0.Parameters["Target"];
+					var nativeReq = (OrganizationRequest)request;
+					if (nativeReq.RequestName != "Create") return result;
+					var entity = (Entity)nativeReq.Parameters["Target"];
 					entity.Id = result.Get<Guid>("id");
 				}
 			}
@@ -691,11 +686,11 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 			}
 			else //document native OrganizationRequest new id setter
 			{
-				var castReqs0 = requests.Select(x => (OrganizationRequest)x).ToList();
+				var nativeReqs = requests.Select(x => (OrganizationRequest)x).ToList();
 				foreach (var item in responseItems)
 				{
 					if (item?.Response?.ResponseName != "Create") continue;
-					var request = castReqs0[item.RequestIndex];
+					var request = nativeReqs[item.RequestIndex];
 					var entity = (Entity)request.Parameters["Target"];
 					entity.Id = item.Response.Get<Guid>("id");
 				}
@@ -720,11 +715,11 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 			}
 			else //document native OrganizationRequest new id setter
 			{
-				var castReqs0 = requests.Select(x => (OrganizationRequest)x).ToList();
+				var nativeReqs = requests.Select(x => (OrganizationRequest)x).ToList();
 				foreach (var item in responseItems)
 				{
 					if (item?.Response?.ResponseName != "Create") continue;
-					var request = castReqs0[item.RequestIndex];
+					var request = nativeReqs[item.RequestIndex];
 					var entity = (Entity)request.Parameters["Target"];
 					entity.Id = item.Response.Get<Guid>("id");
 				}
@@ -910,8 +905,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 		
 		private static string getFaultStack(FaultException<OrganizationServiceFault> er)
 		{
-			var fault = er.Detail;
-			return getFaultStack(fault);
+			return getFaultStack(er.Detail);
 		}
 
 		private static string getFaultStack(OrganizationServiceFault fault)
@@ -934,14 +928,14 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 			var queryStr = queryObj as string;
 			if (queryStr != null) return new FetchExpression(queryStr);
 
-			var queryOjb = queryObj as CrmQueryBase;
-			return (queryOjb != null) ? queryOjb.ToQuery() : (QueryBase)queryObj;
+			var crmQuery = queryObj as CrmQueryBase;
+			return (crmQuery != null) ? crmQuery.ToQuery() : (QueryBase)queryObj;
 		}
 
 		private static OrganizationRequest getOrganizationRequest(object request)
 		{
-			var req0 = request as CrmRequest;
-			return (req0 != null) ? req0.ToRequest() : (OrganizationRequest)request;
+			var crmReq = request as CrmRequest;
+			return (crmReq != null) ? crmReq.ToRequest() : (OrganizationRequest)request;
 		}
 
 		#region Settings

@@ -55,8 +55,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
 
                 using (var fileStream = fi.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    var crmDeviceInfo = Serializer.FromXml<CrmDeviceInfo>(fileStream);
-                    return crmDeviceInfo;
+                    return Serializer.FromXml<CrmDeviceInfo>(fileStream);
                 }
             }
             catch (Exception exception)

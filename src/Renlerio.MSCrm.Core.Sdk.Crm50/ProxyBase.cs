@@ -26,8 +26,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
             }
             else
             {
-                const MSCrmVersion version = MSCrmVersion.Unknown;
-                discoveryServiceURL = CrmIdentifier.GetDefaultDiscoveryUrl(version, serviceUri.AbsoluteUri);
+                discoveryServiceURL = CrmIdentifier.GetDefaultDiscoveryUrl(MSCrmVersion.Unknown, serviceUri.AbsoluteUri);
             }
 
             var discoveryUri = new Uri(discoveryServiceURL);
@@ -42,8 +41,8 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50
         {
             if (crmIdentifier.ProxyServerCredentials != null) WebRequest.DefaultWebProxy = NetworkHelper.GetProxyServer(crmIdentifier.ProxyServerCredentials);
 
-            var discoveryUri = new Uri(crmIdentifier.CrmServiceUrl);
-            var serviceConfiguration = ServiceConfigurationFactory.CreateManagement<IOrganizationService>(discoveryUri);
+            var serviceUri = new Uri(crmIdentifier.CrmServiceUrl);
+            var serviceConfiguration = ServiceConfigurationFactory.CreateManagement<IOrganizationService>(serviceUri);
             var endpointType = serviceConfiguration.AuthenticationType;
             var authCredentials = getCredentials(endpointType, serviceCredentials ?? crmIdentifier.CrmServiceCredentials);
             return getProxy<IOrganizationService, OrganizationServiceProxy>(serviceConfiguration, authCredentials);

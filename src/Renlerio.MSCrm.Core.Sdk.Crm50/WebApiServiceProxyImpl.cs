@@ -73,10 +73,10 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 		private static async Task<Guid> invokeActionAsync(Func<Task<Guid>> fn, CrmName targetEntityName, [System.Runtime.CompilerServices.CallerMemberName] string callingMethodName = "") {
 			if (ExpSettings.Diagnostics.Level >= 2) {
 				Stopwatch sw = Stopwatch.StartNew();
-				Guid a = await fn();
+				Guid result = await fn();
 				sw.Stop();
 				Log.WriteDiag($"CRM proxy (Web API){callingMethodName} took {sw.ElapsedMilliseconds / 1000.0} seconds to complete ({targetEntityName.PluralValue}).");
-				return a;
+				return result;
 			}
 			return await fn();
 		}
@@ -298,7 +298,6 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 							UpsertExecutionPlan updatePlan = new UpsertExecutionPlan(updateOptions);
 							await upsertAsync(updatePlan, entity.Name, cancellationToken);
 						}
-						;
 						return entity.Id;
 					},
 					ConsistencyModel.Strong => async () => {
@@ -387,7 +386,6 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50 {
 							UpsertExecutionPlan updatePlan = new UpsertExecutionPlan(updateOptions);
 							await upsertAsync(updatePlan, crmEntity.Name, cancellationToken);
 						}
-						;
 						return nativeEntity.Id;
 					},
 					ConsistencyModel.Strong => async () => {

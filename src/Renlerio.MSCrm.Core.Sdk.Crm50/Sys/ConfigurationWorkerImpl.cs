@@ -92,7 +92,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Sys
 
                 var revNo = getRevisionNumber(proxy, configuredEntityName, configuredEntityId);
 
-                header.SetString("exp_name", "Configuration for " + (string) configuredEntityName + " " + configuredEntityId.ToString("B").ToUpper());
+                header.SetString("exp_name", "Configuration for " + configuredEntityName + " " + configuredEntityId.ToString("B").ToUpper());
                 header.SetInt("exp_compressedlength", compress && configToSave != null ? configToSave.Length: 0);
                 header.SetInt("exp_totallength", configuration.Length);
                 header.SetInt("exp_revisionnumber", revNo);
@@ -110,7 +110,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Sys
                     cc.SetOwner("ownerid", ownerId);
                     cc.SetInt("exp_revisionnumber", revNo);  // nice to have for easy retrieval
                     cc.SetInt("exp_seqno",i);
-                    cc.SetString("exp_name", "Configuration Chunk for " + (string)configuredEntityName + " " + configuredEntityId.ToString("B").ToUpper());
+                    cc.SetString("exp_name", "Configuration Chunk for " + configuredEntityName + " " + configuredEntityId.ToString("B").ToUpper());
                     cc.SetString("exp_chunkdata",chunks[i]);
                     cclist.Add(cc);
                 }
@@ -164,18 +164,18 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Sys
 
         private static string getMappingFieldName(CrmName configuredEntityName)
         {
-            return "exp_ref_" + ((string)configuredEntityName) + "id";
+            return "exp_ref_" + configuredEntityName + "id";
         }
 
         private static CrmEntityIdentifier getConfiguredEntityHeaderOwner(ICrmServiceProxy proxy, CrmName configuredEntityName, Guid configuredEntityId)
         {
-            var qba = new QueryByAttribute((string) configuredEntityName);
-            qba.AddAttributeValue(CrmEntity.CalcKeyPropertyName((string)configuredEntityName), configuredEntityId);
+            var qba = new QueryByAttribute(configuredEntityName);
+            qba.AddAttributeValue(CrmEntity.CalcKeyPropertyName(configuredEntityName), configuredEntityId);
             qba.ColumnSet = new ColumnSet("ownerid");
             var entities = (EntityCollection)proxy.QueryNative(qba);
 
             if (entities.Entities.Count == 0)
-                throw new ArgumentException("Configured entity (" + (string) configuredEntityName + ", " + configuredEntityId.ToString("B")+") could not be found.");
+                throw new ArgumentException("Configured entity (" + configuredEntityName + ", " + configuredEntityId.ToString("B")+") could not be found.");
 
             var configuredEntity = entities.Entities[0].ToCrmEntity();
             return configuredEntity.GetOwner("ownerid");
@@ -199,7 +199,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Sys
                 f.AddCondition("exp_configurationid", ConditionOperator.NotEqual, exceptConfigId);
             }
 
-            var q = new QueryExpression((string)CrmName.exp_configuration);
+            var q = new QueryExpression(CrmName.exp_configuration);
             q.ColumnSet = new ColumnSet("exp_configurationid");
             q.Criteria = f;
 
@@ -238,11 +238,11 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Sys
                     var entity = e.Current;
                     if ( ! headerMap.ContainsKey(entity.Id))
                     {
-                        var namesOfAttributes = entity.Attributes
+                        var attributes = entity.Attributes
                             .Select(kvp => kvp.FromProp(entity.FormattedValues))
                             .Where(kvp => !kvp.Name.StartsWith("exp_configurationchunk."));
 
-                        var header = CrmEntity.CreateReadOnly(CrmName.exp_configuration, entity.Id, namesOfAttributes);
+                        var header = CrmEntity.CreateReadOnly(CrmName.exp_configuration, entity.Id, attributes);
                         var entry = new ConfigResult(header);
                         var chunkCount = (int)entity["exp_chunkcount"];
                         entry.Chunks = new string[chunkCount];

@@ -19,7 +19,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Sys
 
             var settingsQuery = new QueryExpression
             {
-                EntityName = (string)CrmName.exp_setting,
+                EntityName = CrmName.exp_setting,
                 ColumnSet = new ColumnSet("exp_settingid", "exp_name", "exp_value")
             };
 
@@ -63,7 +63,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Sys
         {
             var qba = new QueryByAttribute
             {
-                EntityName = (string)CrmName.exp_setting,
+                EntityName = CrmName.exp_setting,
                 ColumnSet = new ColumnSet("exp_name", "exp_value")
             };
             qba.AddAttributeValue("exp_name", settingName);

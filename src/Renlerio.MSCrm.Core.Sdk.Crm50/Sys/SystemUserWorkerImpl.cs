@@ -30,7 +30,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Sys
 
             var request = new AssociateRequest
             {
-                Target = new EntityReference((string)CrmName.systemuser, user.UserId),
+                Target = new EntityReference(CrmName.systemuser, user.UserId),
                 Relationship = new Relationship("systemuserroles_association"),
                 RelatedEntities =
                     new EntityReferenceCollection(new[]
@@ -58,7 +58,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Sys
 
             var request = new DisassociateRequest
             {
-                Target = new EntityReference((string)CrmName.systemuser, user.UserId),
+                Target = new EntityReference(CrmName.systemuser, user.UserId),
                 Relationship = new Relationship("systemuserroles_association"),
                 RelatedEntities =
                     new EntityReferenceCollection(new[]

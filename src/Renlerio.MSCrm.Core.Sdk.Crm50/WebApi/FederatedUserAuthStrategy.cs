@@ -32,8 +32,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.WebApi
 
             this.AuthInitialization = new AsyncLazy<bool>(async () =>
             {
-                AuthenticationParameters authParams = await AuthenticationParameters.CreateFromResourceUrlAsync(options.RootApiUri);
-                _authParams = authParams;
+                _authParams = await AuthenticationParameters.CreateFromResourceUrlAsync(options.RootApiUri);
                 _authContext = new AuthenticationContext(_authParams.Authority, _tokenCache);
 
                 return true;

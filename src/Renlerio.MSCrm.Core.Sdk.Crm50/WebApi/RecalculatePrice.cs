@@ -9,7 +9,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.WebApi
     public class ApiEntityIdentifier
     {
         [DataMember(Name = "entityLogicalName")]
-        public string EntityLocalName { get; set; }
+        public string EntityLogicalName { get; set; }
 
         [DataMember(Name = "entityId")]
         public string EntityId { get; set; }
@@ -18,7 +18,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.WebApi
         {
             return new ApiEntityIdentifier
             {
-                EntityLocalName = entityReference.LogicalName.Value,
+                EntityLogicalName = entityReference.LogicalName.Value,
                 EntityId = entityReference.Id.ToString("D")
             };
         }

@@ -13,7 +13,7 @@ using Renlerio.MSCrm.Core.Sys;
 namespace Example
 {
     /// <summary>
-    /// Runs a few of the library's jobs against the stand-in CRM organization (stubs/CrmStandIn).
+    /// Runs a few of the library's operations against the stand-in CRM organization (stubs/CrmStandIn).
     /// </summary>
     internal static class Program
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
 {
     /// <summary>
-    /// Job 24: the conversions between CrmEntity and the SDK's Entity (ExtensionMethods).
+    /// The conversions between CrmEntity and the SDK's Entity (ExtensionMethods).
     /// </summary>
     public class ConversionTests
     {

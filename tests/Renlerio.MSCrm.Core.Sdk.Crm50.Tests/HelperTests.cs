@@ -8,7 +8,7 @@ using Xunit;
 namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
 {
     /// <summary>
-    /// Jobs 11-13: CrmServiceProxyHelper, reached as the proxy's Helper.
+    /// CrmServiceProxyHelper, reached as the proxy's Helper.
     /// </summary>
     [Collection(StandInCollection.Name)]
     public class HelperTests

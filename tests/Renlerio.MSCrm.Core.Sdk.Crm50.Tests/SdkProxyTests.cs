@@ -14,7 +14,7 @@ using Xunit;
 namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
 {
     /// <summary>
-    /// Jobs 1-10: CrmServiceProxyImpl (with Conv and ExtensionMethods) against the stand-in organization.
+    /// CrmServiceProxyImpl (with Conv and ExtensionMethods) against the stand-in organization.
     /// </summary>
     [Collection(StandInCollection.Name)]
     public class SdkProxyTests

@@ -15,7 +15,7 @@ using Xunit;
 namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
 {
     /// <summary>
-    /// Jobs 15-18: WebApiServiceProxyImpl over WebApiClient, the execution plans and the auth strategies.
+    /// WebApiServiceProxyImpl over WebApiClient, the execution plans and the auth strategies.
     /// </summary>
     [Collection(StandInCollection.Name)]
     public class WebApiProxyTests

@@ -14,7 +14,7 @@ using Xunit;
 namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
 {
     /// <summary>
-    /// Jobs 20-22: the configuration, settings and system user workers against the stand-in organization.
+    /// The configuration, settings and system user workers against the stand-in organization.
     /// </summary>
     [Collection(StandInCollection.Name)]
     public class WorkerTests
@@ -277,7 +277,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.Tests
     }
 
     /// <summary>
-    /// Job 23: DeviceRegistration, in a fresh current directory (the device file is relative to it under Mono).
+    /// DeviceRegistration, in a fresh current directory (the device file is relative to it under Mono).
     /// </summary>
     [Collection(DeviceFileCollection.Name)]
     public sealed class DeviceRegistrationTests : IDisposable

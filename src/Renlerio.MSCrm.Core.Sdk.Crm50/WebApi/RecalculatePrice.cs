@@ -9,7 +9,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.WebApi
     public class ApiEntityIdentifier
     {
         [DataMember(Name = "entityLogicalName")]
-        public string EntityLogicalName { get; set; }
+        public string EntityLocalName { get; set; }
 
         [DataMember(Name = "entityId")]
         public string EntityId { get; set; }
@@ -18,7 +18,7 @@ namespace Renlerio.MSCrm.Core.Sdk.Crm50.WebApi
         {
             return new ApiEntityIdentifier
             {
-                EntityLogicalName = entityReference.LogicalName.Value,
+                EntityLocalName = entityReference.LogicalName.Value,
                 EntityId = entityReference.Id.ToString("D")
             };
         }
